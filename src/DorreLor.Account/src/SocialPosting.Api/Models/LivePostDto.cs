@@ -1,0 +1,29 @@
+using System.Collections.Generic;
+
+namespace SocialPosting.Api.Models
+{
+    /// <summary>
+    /// A post read live from the connected platform.
+    /// </summary>
+    public record LivePostDto(
+        string? Id,
+        string? Message,
+        string? CreatedTime,
+        string? FullPicture,
+        string? PermalinkUrl,
+        bool CreatedByApp,
+        LivePostStatsDto Stats,
+        string? MediaUrl = null,
+        string? MediaType = null,
+        string? Description = null,
+        IEnumerable<string>? Tags = null,
+        string? Category = null,
+        string? Privacy = null);
+
+    public record LivePostListDto(
+        bool Supported,
+        string Platform,
+        bool RequiresReconnect,
+        string? Error,
+        IEnumerable<LivePostDto> Posts);
+}

@@ -1,0 +1,7 @@
+namespace SocialPosting.Api.Services;
+
+public interface ITokenEncryption
+{
+    string Encrypt(string plain);
+    string Decrypt(string cipher);
+}

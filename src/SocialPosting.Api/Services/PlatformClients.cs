@@ -1,0 +1,16 @@
+using System.Net.Http.Headers;
+using Microsoft.EntityFrameworkCore;
+using SocialPosting.Api.Data;
+using SocialPosting.Api.Entities;
+
+namespace SocialPosting.Api.Services;
+
+public record YouTubeUploadMeta(
+    string Title,
+    string Description,
+    IReadOnlyList<string> Tags,
+    string CategoryId,
+    string PrivacyStatus,
+    bool? MadeForKids,
+    string? ThumbnailUrl,
+    DateTime? PublishAt);
