@@ -15,7 +15,7 @@ public record EditLivePostDto(
 
 public record PageSettingsDto(
     string Platform,
-    string AccountId,
+    string ProviderUserId,
     string Name,
     string About,
     string Description,
@@ -27,10 +27,10 @@ public record PageSettingsDto(
     string? Notice = null);
 
 public record PageSettingsCapabilitiesDto(
-    bool About,
-    bool Description,
-    bool Website,
-    bool Phone,
-    bool ProfilePicture,
-    bool CoverPhoto,
-    bool Name = false);
+    bool CanEditAbout,
+    bool CanEditDescription,
+    bool CanEditWebsite,
+    bool CanEditPhone,
+    bool CanEditProfilePicture,
+    bool CanEditCoverPhoto,
+    bool CanEditName = false);

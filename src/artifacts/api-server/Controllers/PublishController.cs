@@ -86,8 +86,8 @@ public class PublishController : ControllerBase
             {
                 "facebook"  => await _fb.PublishVideoAsync(accountId, caption ?? "", uploadedVideoUrls[0], asReel: true, ct),
                 "instagram" => await _ig.PublishReelAsync(accountId, caption ?? "", uploadedVideoUrls[0], null, ct),
-                "youtube"   => await _yt.PublishVideoAsync(accountId, FirstLine(caption) ?? "Untitled", caption ?? "", uploadedVideoUrls[0], asShort: true, meta: ytMetaObj, ct),
-                "tiktok"    => await _tt.PublishVideoAsync(accountId, caption ?? "", uploadedVideoUrls[0], asReel: true, ct),
+                "youtube"   => await _yt.PublishVideoAsync(accountId, FirstLine(caption) ?? "Untitled", caption ?? "", uploadedVideoUrls[0], isShort: true, meta: ytMetaObj, ct),
+                "tiktok"    => await _tt.PublishVideoAsync(accountId, caption ?? "", uploadedVideoUrls[0], directPost: true, ct),
                 _           => new PublishResult(false, null, null, $"Reels on '{acc.Platform}' are not wired."),
             };
         }
@@ -97,8 +97,8 @@ public class PublishController : ControllerBase
             {
                 "facebook"  => await _fb.PublishVideoAsync(accountId, caption ?? "", uploadedVideoUrls[0], asReel: false, ct),
                 "instagram" => await _ig.PublishReelAsync(accountId, caption ?? "", uploadedVideoUrls[0], null, ct),
-                "youtube"   => await _yt.PublishVideoAsync(accountId, FirstLine(caption) ?? "Untitled", caption ?? "", uploadedVideoUrls[0], asShort: false, meta: ytMetaObj, ct),
-                "tiktok"    => await _tt.PublishVideoAsync(accountId, caption ?? "", uploadedVideoUrls[0], asReel: true, ct),
+                "youtube"   => await _yt.PublishVideoAsync(accountId, FirstLine(caption) ?? "Untitled", caption ?? "", uploadedVideoUrls[0], isShort: false, meta: ytMetaObj, ct),
+                "tiktok"    => await _tt.PublishVideoAsync(accountId, caption ?? "", uploadedVideoUrls[0], directPost: true, ct),
                 _           => new PublishResult(false, null, null, $"Feed video on '{acc.Platform}' is not yet wired."),
             };
         }
@@ -108,7 +108,7 @@ public class PublishController : ControllerBase
             {
                 "facebook"  => await _fb.PublishAsync(accountId, caption ?? "", files, uploadedImageUrls, ct),
                 "instagram" => await _ig.PublishAsync(accountId, caption ?? "", uploadedImageUrls, ct),
-                "tiktok"    => await _tt.PublishPhotosAsync(accountId, caption ?? "", uploadedImageUrls, autoAddMusic: true, ct),
+                "tiktok"    => await _tt.PublishPhotosAsync(accountId, caption ?? "", uploadedImageUrls, directPost: true, ct),
                 _           => new PublishResult(false, null, null, $"Publishing for platform '{acc.Platform}' is not yet wired."),
             };
         }

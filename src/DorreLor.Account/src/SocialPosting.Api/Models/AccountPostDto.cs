@@ -12,7 +12,7 @@ namespace SocialPosting.Api.Models
         string CaptionSnippet,
         string PublishedAt,
         string Status,
-        string? Thumbnail = null);
+        string? ThumbnailUrl = null);
 
     public record AccountPostListDto(
         IEnumerable<AccountPostDto> Items,

@@ -9,6 +9,6 @@ public record PublishResult(
     bool Ok,
     string? ExternalId,
     string? ExternalUrl,
-    string? Error,
+    string? Error = null,
     // Non-fatal note the caller may want to surface.
     string? Warning = null);
