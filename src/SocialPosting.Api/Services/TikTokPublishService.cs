@@ -83,7 +83,7 @@ public class TikTokPublishService : ITikTokPublishService
         {
             var payload = new
             {
-                post_info = new { title = caption },
+                post_info = new { title = caption, privacy_level = "SELF_ONLY" },
                 source_info = new { source = "PULL_FROM_URL", photo_images = urls, photo_cover_index = 0 },
                 post_mode = directPost ? "DIRECT_POST" : "MEDIA_UPLOAD",
                 media_type = "PHOTO",
