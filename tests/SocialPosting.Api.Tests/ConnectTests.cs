@@ -37,6 +37,7 @@ public class ConnectTests(StubbedApp app) : IClassFixture<StubbedApp>
         Assert.Equal("Maya Lind", dto.GetProperty("displayName").GetString());
         Assert.Equal("@maya", dto.GetProperty("handle").GetString());
         Assert.Equal("https://cdn.example.com/sample.jpg", dto.GetProperty("avatarUrl").GetString());
+        Assert.Contains("w_member_social", dto.GetProperty("permissions").EnumerateArray().Select(p => p.GetString()));
         Assert.Equal("li-4001", app.Db(db => db.SocialAccounts.Single(a => a.Id == dto.GetProperty("id").GetGuid()).ProviderUserId));
     }
 

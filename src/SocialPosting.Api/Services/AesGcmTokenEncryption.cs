@@ -35,9 +35,6 @@ public class AesGcmTokenEncryption : ITokenEncryption
     {
         var key = ReadKey();
         var data = Convert.FromBase64String(cipher);
-        if (data.Length < NonceSize + TagSize)
-            throw new CryptographicException("Cipher text is too short.");
-
         var plainBytes = new byte[data.Length - NonceSize - TagSize];
         using var aes = new AesGcm(key, TagSize);
         aes.Decrypt(data.AsSpan(0, NonceSize), data.AsSpan(NonceSize, plainBytes.Length), data.AsSpan(NonceSize + plainBytes.Length), plainBytes);

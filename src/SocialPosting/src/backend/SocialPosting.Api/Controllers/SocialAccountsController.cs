@@ -2112,6 +2112,6 @@ public class SocialAccountsController : ControllerBase
         a.TokenExpiresAt?.ToString("o"),
         string.IsNullOrWhiteSpace(a.Permissions)
             ? Array.Empty<string>()
-            : a.Permissions.Split(' ', StringSplitOptions.RemoveEmptyEntries),
+            : a.Permissions.Split([' ', ','], StringSplitOptions.RemoveEmptyEntries),
         a.Status);
 }
