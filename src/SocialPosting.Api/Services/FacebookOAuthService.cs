@@ -6,20 +6,34 @@ using SocialPosting.Api.Entities;
 
 namespace SocialPosting.Api.Services;
 
+/// <summary>
+/// Facebook Login for Pages: one SocialAccount per Page the user manages, with the Page token as access token
+/// and the user token as refresh token (MetaAdsService and the Page-token re-mint read it there).
+/// InstagramOAuthService runs the same login with Instagram scopes.
+/// </summary>
 public class FacebookOAuthService : IFacebookOAuthService
 {
-    private const string GraphVersion = "v21.0";
+    protected const string GraphVersion = "v21.0";
 
     private readonly IConfiguration _cfg;
     private readonly AppDbContext _db;
     private readonly IHttpClientFactory _http;
     private readonly ITokenEncryption _enc;
-    private readonly ILogger<FacebookOAuthService> _log;
+    private readonly ILogger _log;
 
     public FacebookOAuthService(IConfiguration cfg, AppDbContext db, IHttpClientFactory http, ITokenEncryption enc, ILogger<FacebookOAuthService> log)
+        : this(cfg, db, http, enc, (ILogger)log) { }
+
+    protected FacebookOAuthService(IConfiguration cfg, AppDbContext db, IHttpClientFactory http, ITokenEncryption enc, ILogger log)
     {
         _cfg = cfg; _db = db; _http = http; _enc = enc; _log = log;
     }
+
+    protected IConfiguration Config => _cfg;
+    protected virtual string Name => "Facebook";
+    protected virtual string DefaultScopes =>
+        "pages_show_list,pages_read_engagement,pages_manage_posts,pages_manage_metadata,read_insights,business_management,ads_management,ads_read";
+    protected virtual string PageFields => "id,name,access_token,picture{url}";
 
     public async Task<string> BuildAuthorizeUrlAsync(string returnUrl, CancellationToken ct)
     {
@@ -28,13 +42,12 @@ public class FacebookOAuthService : IFacebookOAuthService
         _db.OAuthStates.Add(new OAuthStateRecord
         {
             State = state,
-            Platform = "facebook",
+            Platform = Name.ToLowerInvariant(),
             CodeVerifier = returnUrl, // repurpose: per-request return destination
         });
         await _db.SaveChangesAsync(ct);
 
-        var scopes = _cfg["Facebook:Scopes"]
-            ?? "pages_show_list,pages_read_engagement,pages_manage_posts,pages_manage_metadata,read_insights,business_management,ads_management,ads_read";
+        var scopes = _cfg[$"{Name}:Scopes"] ?? DefaultScopes;
         return $"https://www.facebook.com/{GraphVersion}/dialog/oauth" +
                $"?client_id={Uri.EscapeDataString(clientId)}" +
                $"&redirect_uri={Uri.EscapeDataString(redirect)}" +
@@ -66,10 +79,10 @@ public class FacebookOAuthService : IFacebookOAuthService
         var tokenJson = await tokenResp.Content.ReadAsStringAsync(ct);
         if (!tokenResp.IsSuccessStatusCode)
         {
-            _log.LogWarning("Facebook token exchange failed: {Status} {Body}", tokenResp.StatusCode, tokenJson);
-            throw new InvalidOperationException($"Facebook token exchange failed ({(int)tokenResp.StatusCode}). {tokenJson}");
+            _log.LogWarning("{Name} token exchange failed: {Status} {Body}", Name, tokenResp.StatusCode, tokenJson);
+            throw new InvalidOperationException($"{Name} token exchange failed ({(int)tokenResp.StatusCode}). {tokenJson}");
         }
-        var token = JsonSerializer.Deserialize<FacebookTokenRaw>(tokenJson) ?? throw new InvalidOperationException("Facebook token response empty.");
+        var token = JsonSerializer.Deserialize<FacebookTokenRaw>(tokenJson) ?? throw new InvalidOperationException($"{Name} token response empty.");
         DateTime? expiresAt = token.expires_in is { } secs ? DateTime.UtcNow.AddSeconds(secs) : null;
 
         using var perms = await GraphGetAsync(client, "me/permissions", token.access_token, ct);
@@ -77,24 +90,34 @@ public class FacebookOAuthService : IFacebookOAuthService
             .Where(p => p.GetProperty("status").GetString() == "granted")
             .Select(p => p.GetProperty("permission").GetString()));
 
-        using var pages = await GraphGetAsync(client, "me/accounts?fields=id,name,access_token,picture{url}", token.access_token, ct);
-        var accounts = new List<SocialAccount>();
-        foreach (var page in pages.RootElement.GetProperty("data").EnumerateArray())
-        {
-            var name = page.GetProperty("name").GetString() ?? "";
-            var avatar = page.TryGetProperty("picture", out var pic) && pic.TryGetProperty("data", out var picData) && picData.TryGetProperty("url", out var picUrl)
-                ? picUrl.GetString() : null;
-            accounts.Add(await UpsertAsync("facebook", page.GetProperty("id").GetString()!, name, "@" + name.Replace(' ', '_').ToLowerInvariant(),
-                avatar, page.GetProperty("access_token").GetString()!, token.access_token, expiresAt, granted, ct));
-        }
-        if (accounts.Count == 0)
-            throw new InvalidOperationException("No Facebook Pages found for this login. Make sure you manage at least one Page and select it on the Facebook consent screen.");
-
+        using var pages = await GraphGetAsync(client, $"me/accounts?fields={PageFields}", token.access_token, ct);
+        var accounts = await SavePagesAsync(pages.RootElement.GetProperty("data"), token.access_token, expiresAt, granted, ct);
         await _db.SaveChangesAsync(ct);
         return accounts;
     }
 
-    private async Task<SocialAccount> UpsertAsync(string platform, string providerUserId, string displayName, string handle, string? avatarUrl,
+    /// <summary>Upserts the rows for the listed Pages and returns the ones this login connects.</summary>
+    protected virtual async Task<IReadOnlyList<SocialAccount>> SavePagesAsync(
+        JsonElement pages, string userToken, DateTime? expiresAt, string permissions, CancellationToken ct)
+    {
+        var accounts = new List<SocialAccount>();
+        foreach (var page in pages.EnumerateArray())
+            accounts.Add(await UpsertPageAsync(page, userToken, expiresAt, permissions, ct));
+        if (accounts.Count == 0)
+            throw new InvalidOperationException("No Facebook Pages found for this login. Make sure you manage at least one Page and select it on the Facebook consent screen.");
+        return accounts;
+    }
+
+    protected Task<SocialAccount> UpsertPageAsync(JsonElement page, string userToken, DateTime? expiresAt, string permissions, CancellationToken ct)
+    {
+        var name = page.GetProperty("name").GetString() ?? "";
+        var avatar = page.TryGetProperty("picture", out var pic) && pic.TryGetProperty("data", out var picData) && picData.TryGetProperty("url", out var picUrl)
+            ? picUrl.GetString() : null;
+        return UpsertAsync("facebook", page.GetProperty("id").GetString()!, name, "@" + name.Replace(' ', '_').ToLowerInvariant(),
+            avatar, page.GetProperty("access_token").GetString()!, userToken, expiresAt, permissions, ct);
+    }
+
+    protected async Task<SocialAccount> UpsertAsync(string platform, string providerUserId, string displayName, string handle, string? avatarUrl,
         string accessToken, string userToken, DateTime? expiresAt, string permissions, CancellationToken ct)
     {
         var existing = await _db.SocialAccounts.FirstOrDefaultAsync(a => a.Platform == platform && a.ProviderUserId == providerUserId, ct);
@@ -122,7 +145,7 @@ public class FacebookOAuthService : IFacebookOAuthService
         return JsonDocument.Parse(body);
     }
 
-    private (string clientId, string clientSecret, string redirect) ReadConfig()
+    protected virtual (string clientId, string clientSecret, string redirect) ReadConfig()
     {
         var clientId = _cfg["Facebook:ClientId"];
         var clientSecret = _cfg["Facebook:ClientSecret"];

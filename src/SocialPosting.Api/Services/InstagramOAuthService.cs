@@ -1,154 +1,53 @@
-using System.Security.Cryptography;
 using System.Text.Json;
-using Microsoft.EntityFrameworkCore;
 using SocialPosting.Api.Data;
 using SocialPosting.Api.Entities;
 
 namespace SocialPosting.Api.Services;
 
 /// <summary>
-/// Instagram Business accounts connect through Facebook Login: the IG account is reached through
-/// the Facebook Page it is linked to, and publishes with that Page's token.
+/// Instagram Business accounts connect through Facebook Login with Instagram scopes: the IG account is
+/// reached through the Facebook Page it is linked to, and publishes with that Page's token.
 /// </summary>
-public class InstagramOAuthService : IInstagramOAuthService
+public class InstagramOAuthService : FacebookOAuthService, IInstagramOAuthService
 {
-    private const string GraphVersion = "v21.0";
-
-    private readonly IConfiguration _cfg;
-    private readonly AppDbContext _db;
-    private readonly IHttpClientFactory _http;
-    private readonly ITokenEncryption _enc;
-    private readonly ILogger<InstagramOAuthService> _log;
-
     public InstagramOAuthService(IConfiguration cfg, AppDbContext db, IHttpClientFactory http, ITokenEncryption enc, ILogger<InstagramOAuthService> log)
+        : base(cfg, db, http, enc, log) { }
+
+    protected override string Name => "Instagram";
+    protected override string DefaultScopes =>
+        "instagram_basic,instagram_content_publish,instagram_manage_insights,pages_show_list,pages_read_engagement,business_management";
+    protected override string PageFields => base.PageFields + ",instagram_business_account{id,username,name,profile_picture_url}";
+
+    /// <summary>A facebook row and an instagram row for every Page with a linked IG business account; returns the IG rows.</summary>
+    protected override async Task<IReadOnlyList<SocialAccount>> SavePagesAsync(
+        JsonElement pages, string userToken, DateTime? expiresAt, string permissions, CancellationToken ct)
     {
-        _cfg = cfg; _db = db; _http = http; _enc = enc; _log = log;
-    }
-
-    public async Task<string> BuildAuthorizeUrlAsync(string returnUrl, CancellationToken ct)
-    {
-        var (clientId, _, redirect) = ReadConfig();
-        var state = ToUrlSafe(RandomNumberGenerator.GetBytes(24));
-        _db.OAuthStates.Add(new OAuthStateRecord
-        {
-            State = state,
-            Platform = "instagram",
-            CodeVerifier = returnUrl, // repurpose: per-request return destination
-        });
-        await _db.SaveChangesAsync(ct);
-
-        var scopes = _cfg["Instagram:Scopes"]
-            ?? "instagram_basic,instagram_content_publish,instagram_manage_insights,pages_show_list,pages_read_engagement,business_management";
-        return $"https://www.facebook.com/{GraphVersion}/dialog/oauth" +
-               $"?client_id={Uri.EscapeDataString(clientId)}" +
-               $"&redirect_uri={Uri.EscapeDataString(redirect)}" +
-               $"&state={state}" +
-               $"&response_type=code" +
-               $"&scope={Uri.EscapeDataString(scopes)}";
-    }
-
-    public async Task<IReadOnlyList<SocialAccount>> HandleCallbackAsync(string code, string state, CancellationToken ct)
-    {
-        var st = await _db.OAuthStates.FirstOrDefaultAsync(s => s.State == state, ct)
-                 ?? throw new InvalidOperationException("OAuth state not found or already used.");
-        if ((DateTime.UtcNow - st.CreatedAt).TotalMinutes > 10)
-        {
-            _db.OAuthStates.Remove(st);
-            await _db.SaveChangesAsync(ct);
-            throw new InvalidOperationException("OAuth state expired.");
-        }
-        _db.OAuthStates.Remove(st);
-
-        var (clientId, clientSecret, redirect) = ReadConfig();
-        var client = _http.CreateClient();
-        var tokenResp = await client.GetAsync(
-            $"https://graph.facebook.com/{GraphVersion}/oauth/access_token" +
-            $"?client_id={Uri.EscapeDataString(clientId)}" +
-            $"&redirect_uri={Uri.EscapeDataString(redirect)}" +
-            $"&client_secret={Uri.EscapeDataString(clientSecret)}" +
-            $"&code={Uri.EscapeDataString(code)}", ct);
-        var tokenJson = await tokenResp.Content.ReadAsStringAsync(ct);
-        if (!tokenResp.IsSuccessStatusCode)
-        {
-            _log.LogWarning("Instagram token exchange failed: {Status} {Body}", tokenResp.StatusCode, tokenJson);
-            throw new InvalidOperationException($"Instagram token exchange failed ({(int)tokenResp.StatusCode}). {tokenJson}");
-        }
-        var token = JsonSerializer.Deserialize<FacebookTokenRaw>(tokenJson) ?? throw new InvalidOperationException("Instagram token response empty.");
-        DateTime? expiresAt = token.expires_in is { } secs ? DateTime.UtcNow.AddSeconds(secs) : null;
-
-        using var perms = await GraphGetAsync(client, "me/permissions", token.access_token, ct);
-        var granted = string.Join(' ', perms.RootElement.GetProperty("data").EnumerateArray()
-            .Where(p => p.GetProperty("status").GetString() == "granted")
-            .Select(p => p.GetProperty("permission").GetString()));
-
-        using var pages = await GraphGetAsync(client,
-            "me/accounts?fields=id,name,access_token,picture{url},instagram_business_account{id,username,name,profile_picture_url}", token.access_token, ct);
         var igAccounts = new List<SocialAccount>();
-        foreach (var page in pages.RootElement.GetProperty("data").EnumerateArray())
+        foreach (var page in pages.EnumerateArray())
         {
             if (!page.TryGetProperty("instagram_business_account", out var ig)) continue;
-
             var pageToken = page.GetProperty("access_token").GetString()!;
-            var name = page.GetProperty("name").GetString() ?? "";
-            var avatar = page.TryGetProperty("picture", out var pic) && pic.TryGetProperty("data", out var picData) && picData.TryGetProperty("url", out var picUrl)
-                ? picUrl.GetString() : null;
-            await UpsertAsync("facebook", page.GetProperty("id").GetString()!, name, "@" + name.Replace(' ', '_').ToLowerInvariant(),
-                avatar, pageToken, token.access_token, expiresAt, granted, ct);
+            await UpsertPageAsync(page, userToken, expiresAt, permissions, ct);
 
             var igId = ig.GetProperty("id").GetString()!;
             var username = ig.TryGetProperty("username", out var u) ? u.GetString() : null;
             var igName = ig.TryGetProperty("name", out var n) ? n.GetString() : null;
             var igAvatar = ig.TryGetProperty("profile_picture_url", out var p) ? p.GetString() : null;
             igAccounts.Add(await UpsertAsync("instagram", igId, igName ?? username ?? "Instagram account", "@" + (username ?? igId),
-                igAvatar, pageToken, token.access_token, expiresAt, granted, ct));
+                igAvatar, pageToken, userToken, expiresAt, permissions, ct));
         }
         if (igAccounts.Count == 0)
             throw new InvalidOperationException("No Instagram Business account is linked to any of your Facebook Pages. Link an Instagram Professional account to a Page, then connect again.");
-
-        await _db.SaveChangesAsync(ct);
         return igAccounts;
     }
 
-    private async Task<SocialAccount> UpsertAsync(string platform, string providerUserId, string displayName, string handle, string? avatarUrl,
-        string accessToken, string userToken, DateTime? expiresAt, string permissions, CancellationToken ct)
+    protected override (string clientId, string clientSecret, string redirect) ReadConfig()
     {
-        var existing = await _db.SocialAccounts.FirstOrDefaultAsync(a => a.Platform == platform && a.ProviderUserId == providerUserId, ct);
-        var account = existing ?? new SocialAccount { Platform = platform, ProviderUserId = providerUserId };
-        account.DisplayName = displayName;
-        account.Handle = handle;
-        account.AvatarUrl = avatarUrl;
-        account.AccessTokenCipher = _enc.Encrypt(accessToken);
-        account.RefreshTokenCipher = _enc.Encrypt(userToken);
-        account.TokenExpiresAt = expiresAt;
-        account.Permissions = permissions;
-        account.Status = "active";
-        account.ConnectedAt = existing?.ConnectedAt ?? DateTime.UtcNow;
-        if (existing is null) _db.SocialAccounts.Add(account);
-        return account;
-    }
-
-    private static async Task<JsonDocument> GraphGetAsync(HttpClient client, string pathAndQuery, string accessToken, CancellationToken ct)
-    {
-        var sep = pathAndQuery.Contains('?') ? '&' : '?';
-        var resp = await client.GetAsync($"https://graph.facebook.com/{GraphVersion}/{pathAndQuery}{sep}access_token={Uri.EscapeDataString(accessToken)}", ct);
-        var body = await resp.Content.ReadAsStringAsync(ct);
-        if (!resp.IsSuccessStatusCode)
-            throw new InvalidOperationException($"Facebook {pathAndQuery.Split('?')[0]} failed ({(int)resp.StatusCode}). {body}");
-        return JsonDocument.Parse(body);
-    }
-
-    private (string clientId, string clientSecret, string redirect) ReadConfig()
-    {
-        var clientId = _cfg["Facebook:ClientId"] ?? _cfg["Instagram:ClientId"];
-        var clientSecret = _cfg["Facebook:ClientSecret"] ?? _cfg["Instagram:ClientSecret"];
-        var redirect = _cfg["Instagram:RedirectUri"];
+        var clientId = Config["Facebook:ClientId"] ?? Config["Instagram:ClientId"];
+        var clientSecret = Config["Facebook:ClientSecret"] ?? Config["Instagram:ClientSecret"];
+        var redirect = Config["Instagram:RedirectUri"];
         if (string.IsNullOrWhiteSpace(clientId) || string.IsNullOrWhiteSpace(clientSecret) || string.IsNullOrWhiteSpace(redirect))
             throw new InvalidOperationException("Instagram OAuth not configured. Set Facebook:ClientId and Facebook:ClientSecret (or Instagram:ClientId and Instagram:ClientSecret), and Instagram:RedirectUri in appsettings.Development.json or environment variables.");
         return (clientId!, clientSecret!, redirect!);
     }
-
-    private static string ToUrlSafe(byte[] bytes) =>
-        Convert.ToBase64String(bytes).TrimEnd('=').Replace('+', '-').Replace('/', '_');
-
-    private record FacebookTokenRaw(string access_token, string? token_type, long? expires_in);
 }

@@ -1,5 +1,6 @@
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
+using SocialPosting.Api.Controllers;
 using SocialPosting.Api.Data;
 
 namespace SocialPosting.Api.Services;
@@ -28,8 +29,6 @@ public class InstagramPublishService : IInstagramPublishService
         var urls = imageUrls.Where(u => !string.IsNullOrWhiteSpace(u)).ToList();
         if (urls.Count == 0)
             return Task.FromResult(new PublishResult(false, null, null, "Instagram posts require at least one image URL."));
-        if (urls.Count > 10)
-            return Task.FromResult(new PublishResult(false, null, null, "Instagram carousels allow at most 10 images."));
 
         return PublishContainerAsync(accountId, async (client, igUserId, token) =>
         {
@@ -186,29 +185,8 @@ public class InstagramPublishService : IInstagramPublishService
         }
         var body = await resp.Content.ReadAsStringAsync(ct);
         if (!resp.IsSuccessStatusCode)
-            throw new InvalidOperationException(FormatGraphError(body) ?? $"Instagram Graph call failed ({(int)resp.StatusCode}). {body}");
+            throw new InvalidOperationException(SocialAccountsController.ExtractGraphError(body) ?? $"Instagram Graph call failed ({(int)resp.StatusCode}). {body}");
         return JsonDocument.Parse(body);
-    }
-
-    /// <summary>
-    /// Formats a Graph error envelope as "Graph {code}[/{subcode}]: {message}" (same as SocialAccountsController.ExtractGraphError);
-    /// null when the body isn't one.
-    /// </summary>
-    private static string? FormatGraphError(string body)
-    {
-        try
-        {
-            using var doc = JsonDocument.Parse(body);
-            if (doc.RootElement.TryGetProperty("error", out var err))
-            {
-                var message = err.TryGetProperty("message", out var m) ? m.GetString() : null;
-                var code = err.TryGetProperty("code", out var c) ? c.GetRawText() : "?";
-                var subcode = err.TryGetProperty("error_subcode", out var s) ? s.GetRawText() : null;
-                return $"Graph {code}{(subcode == null ? "" : "/" + subcode)}: {message}";
-            }
-        }
-        catch { }
-        return null;
     }
 
     // Graph 100/33: the object isn't queryable yet (or the token can't see it).

@@ -2062,7 +2062,7 @@ public class SocialAccountsController : ControllerBase
     /// Formats a Graph error envelope as "Graph {code}[/{subcode}]: {message}";
     /// null when the body isn't one.
     /// </summary>
-    private static string? ExtractGraphError(string body)
+    internal static string? ExtractGraphError(string body)
     {
         try
         {
