@@ -18,6 +18,8 @@ public sealed class GraphHost : IPlatformHost
         {
             GraphPages.Register(_store);
             GraphPages.Seed(_store);
+            GraphAds.Register(_store);
+            GraphAds.Seed(_store);
         }
     }
 

@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
 using Microsoft.Extensions.DependencyInjection;
+using PlatformStub;
 using SocialPosting.Api.Entities;
 using SocialPosting.Api.Services;
 
@@ -97,11 +98,100 @@ public class AdsTests(StubbedApp app) : IClassFixture<StubbedApp>
     [Fact]
     public async Task Meta_ads_need_a_facebook_account_with_a_user_token()
     {
-        // A Page row without the user token (RefreshTokenCipher) does not count.
+        // A Page row without the user token (RefreshTokenCipher) does not count; rows connected by other tests go first.
+        app.Db(db => { db.SocialAccounts.RemoveRange(db.SocialAccounts.Where(a => a.Platform == "facebook")); return db.SaveChanges(); });
         Account("facebook", "page-token");
         var resp = await app.App().GetAsync("/api/ads/meta/adaccounts");
         Assert.Equal(HttpStatusCode.BadRequest, resp.StatusCode);
         Assert.Equal("No connected Facebook account found. Go to Accounts, disconnect and reconnect Facebook to get a fresh token.", await Error(resp));
+    }
+
+    private const string AdAccount = "act_40001";
+
+    /// A full Meta campaign as the front end sends it: sample.jpg as the image, a schedule around today.
+    private static object MetaCampaign(string adAccountId, string objective) => new
+    {
+        adAccountId, pageId = "20001",
+        campaign = new { name = "Bun week", objective },
+        adSet = new { name = "Malmo adults", dailyBudget = 25m, countries = new[] { "SE" }, ageMin = 25, ageMax = 54, gender = 0,
+            startTime = DateTime.UtcNow.AddDays(-1).ToString("O"), endTime = DateTime.UtcNow.AddDays(30).ToString("O") },
+        creative = new { name = "Buns", imageBase64 = Convert.ToBase64String(File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "media", "sample.jpg"))),
+            message = "Fresh every morning", link = "https://lindbakery.example.com", headline = "Cardamom buns", description = "Back this week",
+            callToAction = "ORDER_NOW", instagramActorId = "17841400000001" },
+    };
+
+    [Fact]
+    public async Task Meta_ads_list_accounts_pages_pixels_create_a_full_campaign_manage_it_and_report_its_spend()
+    {
+        await app.ConnectedAsync("facebook", "maya@example.com");
+        var client = app.App();
+        async Task<JsonElement> Get(string path) => await client.GetFromJsonAsync<JsonElement>("/api/ads/meta/" + path);
+        async Task<JsonElement> Post(string path, object? body = null)
+        {
+            var resp = await client.PostAsJsonAsync("/api/ads/meta/" + path, body);
+            var json = await resp.Content.ReadFromJsonAsync<JsonElement>();
+            Assert.True(resp.IsSuccessStatusCode, json.ToString());
+            return json;
+        }
+        static string? Str(JsonElement e, string name) => e.GetProperty(name).GetString();
+        async Task<JsonElement> Campaign(string id) =>
+            Assert.Single((await Get($"adaccounts/{AdAccount}/campaigns")).EnumerateArray(), c => Str(c, "id") == id);
+
+        Assert.Equal(["act_40001 SEK", "act_40002 EUR"], (await Get("adaccounts")).EnumerateArray().Select(a => $"{Str(a, "id")} {Str(a, "currency")}"));
+        Assert.Contains((await Get("pages")).EnumerateArray(), p => Str(p, "name") == "Lind Bakery");
+        Assert.Equal(["50001", "50002"], (await Get("pixels")).EnumerateArray().Select(p => Str(p, "id")));
+
+        var created = await Post("campaigns", MetaCampaign(AdAccount, "OUTCOME_TRAFFIC"));
+        var (campaignId, adSetId, adId) = (Str(created, "campaignId")!, Str(created, "adSetId")!, Str(created, "adId")!);
+        Assert.Equal("PAUSED", Str(await Campaign(campaignId), "status"));
+        var adSet = Assert.Single((await Get($"campaigns/{campaignId}/adsets")).EnumerateArray());
+        Assert.Equal((adSetId, "2500", "SE"), (Str(adSet, "id"), Str(adSet, "dailyBudget"), adSet.GetProperty("targeting").GetProperty("geo_locations").GetProperty("countries")[0].GetString()));
+        var ad = Assert.Single((await Get($"adsets/{adSetId}/ads")).EnumerateArray());
+        Assert.Equal(adId, Str(ad, "id"));
+        Assert.Equal(File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "media", "sample.jpg")), await app.Browser.GetByteArrayAsync(Str(ad, "thumbnailUrl")));
+        Assert.Equal("20001", Str(await Get($"campaigns/{campaignId}/page-id"), "pageId"));
+
+        // Delivering for a while today, then paused and renamed.
+        foreach (var id in new[] { campaignId, adSetId, adId }) await Post($"{id}/status", new { status = "ACTIVE" });
+        await Post($"{campaignId}/status", new { status = "PAUSED" });
+        await Post($"{campaignId}/rename", new { name = "Bun week 2" });
+        var listed = await Campaign(campaignId);
+        Assert.Equal(("Bun week 2", "PAUSED"), (Str(listed, "name"), Str(listed, "status")));
+
+        // A deep copy with its ad set and ad, then deleted with them.
+        var copyId = Str(await Post($"campaigns/{campaignId}/duplicate"), "copied_campaign_id")!;
+        Assert.Equal("Bun week 2 - Copy", Str(await Campaign(copyId), "name"));
+        var copiedSet = Str(Assert.Single((await Get($"campaigns/{copyId}/adsets")).EnumerateArray()), "id")!;
+        Assert.NotEqual(adId, Str(Assert.Single((await Get($"adsets/{copiedSet}/ads")).EnumerateArray()), "id"));
+        Assert.Equal(HttpStatusCode.OK, (await client.DeleteAsync($"/api/ads/meta/{copyId}")).StatusCode);
+        Assert.DoesNotContain(copyId, (await Get($"adaccounts/{AdAccount}/campaigns")).ToString());
+        Assert.Null(GraphStore.Of(app.World).Get(copiedSet));
+
+        // One day of the ad set's 25.00 budget, at a CPM of 4.
+        var today = DateTime.UtcNow.ToString("yyyy-MM-dd");
+        var row = Assert.Single((await Get($"adaccounts/{AdAccount}/insights?since={today}&until={today}&level=campaign")).EnumerateArray());
+        Assert.Equal(("25.00", "6250"), (Str(row, "spend"), Str(row, "impressions")));
+    }
+
+    [Fact]
+    public async Task Meta_campaign_errors_come_back_as_messages_and_sales_campaigns_take_the_first_pixel()
+    {
+        await app.ConnectedAsync("facebook", "maya@example.com");
+        var client = app.App();
+
+        var unknown = await client.PostAsJsonAsync("/api/ads/meta/campaigns", MetaCampaign("act_49999", "OUTCOME_TRAFFIC"));
+        Assert.Equal(HttpStatusCode.BadRequest, unknown.StatusCode);
+        Assert.Equal("Campaign: Unsupported post request. Object with ID 'act_49999' does not exist, cannot be loaded due to missing permissions, or does not support this operation. | 33", await Error(unknown));
+
+        // Without a PixelId: the account's first pixel, or no promoted object on an account without pixels.
+        foreach (var (account, pixel) in new[] { (AdAccount, "50001"), ("act_40002", null) })
+        {
+            var created = await client.PostAsJsonAsync("/api/ads/meta/campaigns", MetaCampaign(account, "OUTCOME_SALES"));
+            var id = (await created.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("campaignId").GetString();
+            var promoted = GraphStore.Of(app.World).Get(id)!.Fields["promoted_object"];
+            Assert.Equal(pixel, (string?)promoted?["pixel_id"]);
+            Assert.Equal(pixel is null ? null : "PURCHASE", (string?)promoted?["custom_event_type"]);
+        }
     }
 
     private static async Task<string?> Error(HttpResponseMessage resp) =>
