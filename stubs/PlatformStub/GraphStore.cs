@@ -138,11 +138,13 @@ public sealed class GraphStore
         foreach (var child in _nodes.Values.Where(n => n.Parent == id).ToList()) Remove(child.Id);
     }
 
-    /// Whether a token naming `subject` may see the node: the subject is the node or one of its ancestors.
+    /// Whether a token naming `subject` may see the node: the subject is the node or one of its ancestors;
+    /// a Page token also acts for the Page's owner in the owner's ad accounts.
     public bool Reaches(string subject, GraphNode node)
     {
+        var owner = Get(subject) is { Type: "page" } page ? page.Parent : null;
         for (var n = node; n is not null; n = Get(n.Parent))
-            if (n.Id == subject) return true;
+            if (n.Id == subject || (n.Type == "adaccount" && n.Parent == owner)) return true;
         return false;
     }
 

@@ -109,7 +109,7 @@ public class AdsTests(StubbedApp app) : IClassFixture<StubbedApp>
     private const string AdAccount = "act_40001";
 
     /// A full Meta campaign as the front end sends it: sample.jpg as the image, a schedule around today.
-    private static object MetaCampaign(string adAccountId, string objective) => new
+    private static object MetaCampaign(string adAccountId, string objective, string? pageAccessToken = null) => new
     {
         adAccountId, pageId = "20001",
         campaign = new { name = "Bun week", objective },
@@ -117,7 +117,7 @@ public class AdsTests(StubbedApp app) : IClassFixture<StubbedApp>
             startTime = DateTime.UtcNow.AddDays(-1).ToString("O"), endTime = DateTime.UtcNow.AddDays(30).ToString("O") },
         creative = new { name = "Buns", imageBase64 = Convert.ToBase64String(File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "media", "sample.jpg"))),
             message = "Fresh every morning", link = "https://lindbakery.example.com", headline = "Cardamom buns", description = "Back this week",
-            callToAction = "ORDER_NOW", instagramActorId = "17841400000001" },
+            callToAction = "ORDER_NOW", instagramActorId = "17841400000001", pageAccessToken },
     };
 
     [Fact]
@@ -138,10 +138,10 @@ public class AdsTests(StubbedApp app) : IClassFixture<StubbedApp>
             Assert.Single((await Get($"adaccounts/{AdAccount}/campaigns")).EnumerateArray(), c => Str(c, "id") == id);
 
         Assert.Equal(["act_40001 SEK", "act_40002 EUR"], (await Get("adaccounts")).EnumerateArray().Select(a => $"{Str(a, "id")} {Str(a, "currency")}"));
-        Assert.Contains((await Get("pages")).EnumerateArray(), p => Str(p, "name") == "Lind Bakery");
+        var page = Assert.Single((await Get("pages")).EnumerateArray(), p => Str(p, "name") == "Lind Bakery");
         Assert.Equal(["50001", "50002"], (await Get("pixels")).EnumerateArray().Select(p => Str(p, "id")));
 
-        var created = await Post("campaigns", MetaCampaign(AdAccount, "OUTCOME_TRAFFIC"));
+        var created = await Post("campaigns", MetaCampaign(AdAccount, "OUTCOME_TRAFFIC", Str(page, "accessToken")));
         var (campaignId, adSetId, adId) = (Str(created, "campaignId")!, Str(created, "adSetId")!, Str(created, "adId")!);
         Assert.Equal("PAUSED", Str(await Campaign(campaignId), "status"));
         var adSet = Assert.Single((await Get($"campaigns/{campaignId}/adsets")).EnumerateArray());
