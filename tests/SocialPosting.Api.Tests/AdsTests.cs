@@ -83,16 +83,16 @@ public class AdsTests(StubbedApp app) : IClassFixture<StubbedApp>
 
         var unknown = await client.GetAsync($"/api/ads/tiktok/{Guid.NewGuid()}/advertisers");
         Assert.Equal(HttpStatusCode.NotFound, unknown.StatusCode);
-        Assert.Equal("Account not found.", await Error(unknown));
+        Assert.Equal("Account not found.", await StubbedApp.ErrorOf(unknown));
 
         var linkedIn = await client.GetAsync($"/api/ads/tiktok/{Account("linkedin", "li-token")}/advertisers");
         Assert.Equal(HttpStatusCode.BadRequest, linkedIn.StatusCode);
-        Assert.Equal("Account is not a TikTok account.", await Error(linkedIn));
+        Assert.Equal("Account is not a TikTok account.", await StubbedApp.ErrorOf(linkedIn));
 
         // The Business API answers HTTP 200 with a non-zero code: the service turns it into the error.
         var foreign = await client.GetAsync($"/api/ads/tiktok/{TikTokAccount()}/advertisers/7319999999999999999/campaigns");
         Assert.Equal(HttpStatusCode.BadRequest, foreign.StatusCode);
-        Assert.Equal("Advertiser 7319999999999999999 does not exist or is not authorized for this access token.", await Error(foreign));
+        Assert.Equal("Advertiser 7319999999999999999 does not exist or is not authorized for this access token.", await StubbedApp.ErrorOf(foreign));
     }
 
     [Fact]
@@ -103,7 +103,7 @@ public class AdsTests(StubbedApp app) : IClassFixture<StubbedApp>
         Account("facebook", "page-token");
         var resp = await app.App().GetAsync("/api/ads/meta/adaccounts");
         Assert.Equal(HttpStatusCode.BadRequest, resp.StatusCode);
-        Assert.Equal("No connected Facebook account found. Go to Accounts, disconnect and reconnect Facebook to get a fresh token.", await Error(resp));
+        Assert.Equal("No connected Facebook account found. Go to Accounts, disconnect and reconnect Facebook to get a fresh token.", await StubbedApp.ErrorOf(resp));
     }
 
     private const string AdAccount = "act_40001";
@@ -181,7 +181,7 @@ public class AdsTests(StubbedApp app) : IClassFixture<StubbedApp>
 
         var unknown = await client.PostAsJsonAsync("/api/ads/meta/campaigns", MetaCampaign("act_49999", "OUTCOME_TRAFFIC"));
         Assert.Equal(HttpStatusCode.BadRequest, unknown.StatusCode);
-        Assert.Equal("Campaign: Unsupported post request. Object with ID 'act_49999' does not exist, cannot be loaded due to missing permissions, or does not support this operation. | 33", await Error(unknown));
+        Assert.Equal("Campaign: Unsupported post request. Object with ID 'act_49999' does not exist, cannot be loaded due to missing permissions, or does not support this operation. | 33", await StubbedApp.ErrorOf(unknown));
 
         // Without a PixelId: the account's first pixel, or no promoted object on an account without pixels.
         foreach (var (account, pixel) in new[] { (AdAccount, "50001"), ("act_40002", null) })
@@ -193,7 +193,4 @@ public class AdsTests(StubbedApp app) : IClassFixture<StubbedApp>
             Assert.Equal(pixel is null ? null : "PURCHASE", (string?)promoted?["custom_event_type"]);
         }
     }
-
-    private static async Task<string?> Error(HttpResponseMessage resp) =>
-        (await resp.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("error").GetString();
 }

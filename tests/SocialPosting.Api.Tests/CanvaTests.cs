@@ -67,11 +67,11 @@ public class CanvaTests(StubbedApp app) : IClassFixture<StubbedApp>
         var client = app.App();
         var neither = await client.PostAsJsonAsync("/api/canva/designs", new { title = "Nothing" });
         Assert.Equal(HttpStatusCode.BadRequest, neither.StatusCode);
-        Assert.Equal("Provide either presetType OR width+height.", (await Error(neither)));
+        Assert.Equal("Provide either presetType OR width+height.", (await StubbedApp.ErrorOf(neither)));
 
         var unknown = await client.PostAsJsonAsync("/api/canva/designs", new { presetType = "billboard" });
         Assert.Equal(HttpStatusCode.BadRequest, unknown.StatusCode);
-        Assert.StartsWith("Canva create design failed (400).", await Error(unknown));
+        Assert.StartsWith("Canva create design failed (400).", await StubbedApp.ErrorOf(unknown));
     }
 
     [Fact]
@@ -90,7 +90,7 @@ public class CanvaTests(StubbedApp app) : IClassFixture<StubbedApp>
         await client.DeleteAsync($"/api/canva/designs/{docId}");
         var gone = await client.PostAsync($"/api/canva/designs/{docId}/export?format=png", null);
         Assert.Equal(HttpStatusCode.BadRequest, gone.StatusCode);
-        Assert.StartsWith("Export start failed (404).", await Error(gone));
+        Assert.StartsWith("Export start failed (404).", await StubbedApp.ErrorOf(gone));
     }
 
     [Fact]
@@ -111,7 +111,7 @@ public class CanvaTests(StubbedApp app) : IClassFixture<StubbedApp>
         app.World.SignIn("canva").Expire(enc.Decrypt(after.AccessTokenCipher));
         var revoked = await client.GetAsync("/api/canva/designs");
         Assert.Equal(HttpStatusCode.BadRequest, revoked.StatusCode);
-        Assert.Contains("(401)", await Error(revoked));
+        Assert.Contains("(401)", await StubbedApp.ErrorOf(revoked));
 
         app.Db(db =>
         {
@@ -121,7 +121,7 @@ public class CanvaTests(StubbedApp app) : IClassFixture<StubbedApp>
         });
         var noRefresh = await client.GetAsync("/api/canva/designs");
         Assert.Equal(HttpStatusCode.BadRequest, noRefresh.StatusCode);
-        Assert.Equal("Canva access token expired and no refresh token is stored. Reconnect.", await Error(noRefresh));
+        Assert.Equal("Canva access token expired and no refresh token is stored. Reconnect.", await StubbedApp.ErrorOf(noRefresh));
     }
 
     private static async Task<JsonElement> CreateAsync(HttpClient client, object body)
@@ -130,7 +130,4 @@ public class CanvaTests(StubbedApp app) : IClassFixture<StubbedApp>
         Assert.Equal(HttpStatusCode.OK, resp.StatusCode);
         return await resp.Content.ReadFromJsonAsync<JsonElement>();
     }
-
-    private static async Task<string?> Error(HttpResponseMessage resp) =>
-        (await resp.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("error").GetString();
 }

@@ -25,7 +25,7 @@ public class ConnectTests(StubbedApp app) : IClassFixture<StubbedApp>
     private static string? Error(JsonElement payload) => payload.GetProperty("error").GetString();
 
     private async Task<string> ConnectAsync(string platform, string loginHint) =>
-        (await app.ConnectAsync(platform, loginHint)).GetProperty("payload").GetProperty("id").GetString()!;
+        (await app.ConnectedAsync(platform, loginHint)).Values.Single().ToString();
 
     [Fact]
     public async Task Connecting_LinkedIn_stores_the_userinfo_profile()

@@ -183,14 +183,6 @@ public class FacebookTests(StubbedApp app) : IClassFixture<StubbedApp>
 
 internal static class GraphTestCalls
 {
-    /// Connects as the seeded user; returns the accounts of the callback payload by display name.
-    public static async Task<Dictionary<string, Guid>> ConnectedAsync(this StubbedApp app, string platform, string loginHint)
-    {
-        var result = await app.ConnectAsync(platform, loginHint);
-        Assert.True(result.GetProperty("ok").GetBoolean(), result.ToString());
-        return result.GetProperty("payload").EnumerateArray().ToDictionary(a => a.GetProperty("displayName").GetString()!, a => a.GetProperty("id").GetGuid());
-    }
-
     /// POST /api/posts/publish/{account} as the front end's multipart form.
     public static async Task<JsonElement> PublishAsync(this HttpClient client, Guid account, string? caption = null, string? postType = null,
         string[]? images = null, string[]? videos = null, byte[][]? files = null, HttpStatusCode expect = HttpStatusCode.OK)

@@ -81,6 +81,20 @@ public sealed class StubbedApp : WebApplicationFactory<Program>
         return CallbackPayload(await app.GetStringAsync(consent.Headers.Location!.PathAndQuery));
     }
 
+    /// Connects and asserts that it worked; returns the connected accounts' ids by display name.
+    public async Task<Dictionary<string, Guid>> ConnectedAsync(string platform, string? loginHint = null)
+    {
+        var result = await ConnectAsync(platform, loginHint);
+        Assert.True(result.GetProperty("ok").GetBoolean(), result.ToString());
+        var payload = result.GetProperty("payload");
+        var rows = payload.ValueKind == JsonValueKind.Array ? payload.EnumerateArray().ToArray() : [payload];
+        return rows.ToDictionary(a => a.GetProperty("displayName").GetString()!, a => a.GetProperty("id").GetGuid());
+    }
+
+    /// The message of an { error } answer.
+    public static async Task<string?> ErrorOf(HttpResponseMessage resp) =>
+        (await resp.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("error").GetString();
+
     /// The JSON that an OAuth callback page posts back to its opener.
     public static JsonElement CallbackPayload(string html)
     {

@@ -8,12 +8,7 @@ namespace SocialPosting.Api.Tests;
 
 public class TikTokTests(StubbedApp app) : IClassFixture<StubbedApp>
 {
-    private async Task<string> ConnectAsync(string login)
-    {
-        var result = await app.ConnectAsync("tiktok", login);
-        Assert.True(result.GetProperty("ok").GetBoolean(), result.GetProperty("error").GetString());
-        return result.GetProperty("payload").GetProperty("id").GetString()!;
-    }
+    private async Task<string> ConnectAsync(string login) => (await app.ConnectedAsync("tiktok", login)).Values.Single().ToString();
 
     private Task<HttpResponseMessage> PublishAsync(string accountId, params (string Name, string Value)[] fields)
     {

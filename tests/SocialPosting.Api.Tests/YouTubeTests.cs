@@ -144,12 +144,7 @@ public class YouTubeTests(StubbedApp app) : IClassFixture<StubbedApp>
         Assert.Contains("videoNotFound", await again.Content.ReadAsStringAsync());
     }
 
-    private async Task<Guid> ConnectAsync(string email)
-    {
-        var result = await app.ConnectAsync("youtube", email);
-        Assert.True(result.GetProperty("ok").GetBoolean(), result.ToString());
-        return result.GetProperty("payload").GetProperty("id").GetGuid();
-    }
+    private async Task<Guid> ConnectAsync(string email) => (await app.ConnectedAsync("youtube", email)).Values.Single();
 
     /// Ends the account's access token at Google and/or in the app's row; returns it.
     private string EndToken(Guid id, bool atGoogle, bool inDb) => app.Db(db =>
