@@ -171,6 +171,9 @@ public class AdsTests(StubbedApp app) : IClassFixture<StubbedApp>
         var today = DateTime.UtcNow.ToString("yyyy-MM-dd");
         var row = Assert.Single((await Get($"adaccounts/{AdAccount}/insights?since={today}&until={today}&level=campaign")).EnumerateArray());
         Assert.Equal(("25.00", "6250"), (Str(row, "spend"), Str(row, "impressions")));
+        // Without a level: one row at the ad account's own level, its total for the day.
+        var total = Assert.Single((await Get($"adaccounts/{AdAccount}/insights?since={today}&until={today}")).EnumerateArray());
+        Assert.Equal("25.00", Str(total, "spend"));
     }
 
     [Fact]

@@ -409,13 +409,14 @@ public class MetaAdsService : IMetaAdsService
     }
 
     // ── Insights ──────────────────────────────────────────────────────────────
-    public async Task<object> GetInsightsAsync(string adAccountId, string since, string until, string level)
+    public async Task<object> GetInsightsAsync(string adAccountId, string since, string until, string? level)
     {
         var token      = await GetTokenAsync();
         var timeRange  = Uri.EscapeDataString(JsonSerializer.Serialize(new { since, until }));
         var url        = $"{Graph}/{ActId(adAccountId)}/insights" +
                          $"?fields=impressions,reach,clicks,spend" +
-                         $"&level={Uri.EscapeDataString(level)}&time_range={timeRange}&access_token={token}";
+                         (level is null ? "" : $"&level={Uri.EscapeDataString(level)}") +
+                         $"&time_range={timeRange}&access_token={token}";
         var resp       = await Http().GetAsync(url);
         var body       = await resp.Content.ReadAsStringAsync();
         if (!resp.IsSuccessStatusCode) throw new Exception(MetaError(body));
