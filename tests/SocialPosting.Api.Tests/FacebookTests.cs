@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using PlatformStub;
 using SocialPosting.Api.Services;
@@ -69,8 +70,11 @@ public class FacebookTests(StubbedApp app) : IClassFixture<StubbedApp>
         Assert.True(posts[id].GetProperty("createdByApp").GetBoolean());
         Assert.Equal(88, posts["20001_30002"].GetProperty("stats").GetProperty("likes").GetInt32());
 
+        var unrecorded = (await client.PublishAsync(page, caption: "Row lost", images: [Jpg])).GetProperty("externalId").GetString()!;
+        app.Db(db => db.PublishedPosts.Where(p => p.ExternalId == unrecorded).ExecuteDelete());
         var local = await client.GetFromJsonAsync<JsonElement>($"/api/social-accounts/{page}/posts");
         Assert.Contains(local.GetProperty("items").EnumerateArray(), p => p.GetProperty("externalId").GetString() == id && p.GetProperty("thumbnailUrl").GetString() == Jpg);
+        Assert.Equal(1, app.Db(db => db.PublishedPosts.Count(p => p.ExternalId == unrecorded))); // backfilled beside the rows it has
 
         Assert.Equal(HttpStatusCode.NoContent, (await client.DeleteAsync($"/api/social-accounts/{page}/live-posts/{id}")).StatusCode);
         Assert.Equal(0, app.Db(db => db.PublishedPosts.Count(p => p.ExternalId == id)));
@@ -108,7 +112,7 @@ public class FacebookTests(StubbedApp app) : IClassFixture<StubbedApp>
         lock (app.World.Gate) GraphStore.Of(app.World).Get(id)!.Fields["like_count"] = 500;
 
         var overview = await client.GetFromJsonAsync<JsonElement>($"/api/analytics/accounts/{page}/overview?days=36500");
-        Assert.Equal(1240, overview.GetProperty("followers").GetProperty("current").GetInt64());
+        Assert.Equal((1240, 0), (overview.GetProperty("followers").GetProperty("current").GetInt64(), overview.GetProperty("followers").GetProperty("delta").GetInt64()));
         var backfill = await (await client.PostAsync($"/api/analytics/accounts/{page}/backfill", null)).Content.ReadFromJsonAsync<JsonElement>();
         Assert.True(backfill.GetProperty("imported").GetInt32() >= 2);
         Assert.Equal("text", app.Db(db => db.PublishedPosts.Single(p => p.ExternalId == "20001_30001").PostType));
@@ -122,6 +126,10 @@ public class FacebookTests(StubbedApp app) : IClassFixture<StubbedApp>
         Assert.Equal(all.GetProperty("total").GetInt32(), all.GetProperty("refreshed").GetInt32());
         var top = await client.GetFromJsonAsync<JsonElement>($"/api/analytics/accounts/{page}/top?days=36500&take=2");
         Assert.Equal([id, "20001_30002"], top.GetProperty("top").EnumerateArray().Select(p => p.GetProperty("externalId").GetString()));
+
+        var enc = app.Services.GetRequiredService<ITokenEncryption>();
+        app.World.SignIn("facebook").Expire(enc.Decrypt(app.Db(db => db.SocialAccounts.Find(page)!.AccessTokenCipher)));
+        Assert.Equal(HttpStatusCode.BadGateway, (await client.PostAsync($"/api/analytics/posts/{postId}/refresh", null)).StatusCode);
     }
 
     [Fact]

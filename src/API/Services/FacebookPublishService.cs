@@ -496,6 +496,15 @@ public class FacebookPublishService : IFacebookPublishService
         }
     }
 
+    /// True unless the URL's host is, or resolves here to, a loopback, private, link-local or other
+    /// non-public address. A host that doesn't resolve here is left to the configured proxy.
+    internal static async Task<bool> IsPublicUrlAsync(string url, CancellationToken ct)
+    {
+        if (!Uri.TryCreate(url, UriKind.Absolute, out var uri)) return false;
+        try { return (await Dns.GetHostAddressesAsync(uri.DnsSafeHost, ct)).All(IsPublicAddress); }
+        catch (SocketException) { return true; }
+    }
+
     private static bool IsPublicAddress(IPAddress address)
     {
         if (address.IsIPv4MappedToIPv6) address = address.MapToIPv4();

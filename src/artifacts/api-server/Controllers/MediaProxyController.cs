@@ -2,6 +2,7 @@ using Microsoft.AspNetCore.Mvc;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.Formats.Jpeg;
 using SixLabors.ImageSharp.Processing;
+using SocialPosting.Api.Services;
 
 namespace SocialPosting.Api.Controllers;
 
@@ -29,6 +30,10 @@ public class MediaProxyController : ControllerBase
             && !u.StartsWith("http://", StringComparison.OrdinalIgnoreCase))
         {
             return BadRequest("'u' must be an http(s) URL.");
+        }
+        if (!await FacebookPublishService.IsPublicUrlAsync(u, ct))
+        {
+            return BadRequest("'u' must point to a public address.");
         }
         try
         {

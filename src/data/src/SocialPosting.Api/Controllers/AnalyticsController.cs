@@ -90,10 +90,15 @@ public class AnalyticsController : ControllerBase
         }
 
         // Follower delta = today's value vs the latest snapshot taken before the window
-        // started. Cheap proxy without needing a dedicated time-series column.
+        // started, or the first one inside it when none is older. Cheap proxy without
+        // needing a dedicated time-series column.
         var prior = await _db.AccountMetricSnapshots
             .Where(s => s.AccountId == accountId && s.CapturedAt <= since)
             .OrderByDescending(s => s.CapturedAt)
+            .FirstOrDefaultAsync(ct)
+            ?? await _db.AccountMetricSnapshots
+            .Where(s => s.AccountId == accountId)
+            .OrderBy(s => s.CapturedAt)
             .FirstOrDefaultAsync(ct);
 
         var posts = await _db.PublishedPosts

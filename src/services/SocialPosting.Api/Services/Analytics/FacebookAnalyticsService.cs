@@ -91,6 +91,7 @@ public class FacebookAnalyticsService : IPlatformAnalyticsService
                 if (root.TryGetProperty("reactions", out var r) && r.TryGetProperty("summary", out var rs) && rs.TryGetProperty("total_count", out var rt))
                     likes = rt.GetInt64();
             }
+            if (!insTask.Result.IsSuccessStatusCode && !sumTask.Result.IsSuccessStatusCode) return null;
         }
         catch (Exception ex)
         {

@@ -494,6 +494,8 @@ public class SocialAccountsController : ControllerBase
         string contentType;
         try
         {
+            if (!await Services.FacebookPublishService.IsPublicUrlAsync(imageUrl, ct))
+                return (false, null, "Could not download source image: the URL must point to a public address.");
             using var srcResp = await client.GetAsync(imageUrl, ct);
             if (!srcResp.IsSuccessStatusCode)
             {
@@ -547,6 +549,8 @@ public class SocialAccountsController : ControllerBase
         string contentType;
         try
         {
+            if (!await Services.FacebookPublishService.IsPublicUrlAsync(imageUrl, ct))
+                return (false, "Could not download source image: the URL must point to a public address.");
             using var srcResp = await client.GetAsync(imageUrl, ct);
             if (!srcResp.IsSuccessStatusCode)
             {
@@ -688,9 +692,12 @@ public class SocialAccountsController : ControllerBase
         string contentType;
         try
         {
-            using var src = await client.GetAsync(imageUrl, ct);
+            if (!await Services.FacebookPublishService.IsPublicUrlAsync(imageUrl, ct))
+                return (false, null, "Could not download source image: the URL must point to a public address.");
+            using var src = await client.GetAsync(imageUrl, HttpCompletionOption.ResponseHeadersRead, ct);
             if (!src.IsSuccessStatusCode)
                 return (false, null, $"Could not download source image: HTTP {(int)src.StatusCode}");
+            await src.Content.LoadIntoBufferAsync(6 * 1024 * 1024, ct); // YouTube's banner limit is 6 MB
             bytes = await src.Content.ReadAsByteArrayAsync(ct);
             contentType = src.Content.Headers.ContentType?.MediaType ?? "image/jpeg";
         }
@@ -866,7 +873,7 @@ public class SocialAccountsController : ControllerBase
                 var tok = _enc.Decrypt(acc.AccessTokenCipher);
                 var thumbClient = _http.CreateClient();
                 thumbClient.Timeout = TimeSpan.FromSeconds(10);
-                var ourIds = new HashSet<string>(StringComparer.Ordinal);
+                var ourIds = new HashSet<string>(await query.Select(p => p.ExternalId).ToListAsync(ct), StringComparer.Ordinal);
                 LivePostListDto? fetcherDto = acc.Platform switch
                 {
                     "facebook"  => await GetFacebookLivePosts(thumbClient, acc, tok, ourIds, ct),
