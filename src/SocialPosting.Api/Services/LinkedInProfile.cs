@@ -1,7 +1,3 @@
-using SocialPosting.Api.Models;
-using SocialPosting.Api.Data;
-using Microsoft.EntityFrameworkCore;
-
 namespace SocialPosting.Api.Services;
 
 public record LinkedInProfile(

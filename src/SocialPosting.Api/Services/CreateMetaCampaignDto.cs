@@ -1,9 +1,3 @@
-using System.Net.Http.Json;
-using System.Text.Json;
-using Microsoft.EntityFrameworkCore;
-using SocialPosting.Api.Data;
-using SocialPosting.Api.Entities;
-
 namespace SocialPosting.Api.Services;
 
 public record CreateMetaCampaignDto(

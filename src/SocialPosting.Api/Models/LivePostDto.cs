@@ -26,4 +26,17 @@ namespace SocialPosting.Api.Models
         bool RequiresReconnect,
         string? Error,
         IEnumerable<LivePostDto> Posts);
+
+    public record LivePostStatsDto(
+        int? Likes,
+        int? Comments,
+        int? Shares,
+        int? Views);
+
+    public record EditLivePostDto(
+        string Message,
+        string Title,
+        IEnumerable<string>? Tags = null,
+        string? CategoryId = null,
+        string? PrivacyStatus = null);
 }

@@ -1,8 +1,3 @@
-using System.Net.Http.Headers;
-using Microsoft.EntityFrameworkCore;
-using SocialPosting.Api.Data;
-using SocialPosting.Api.Entities;
-
 namespace SocialPosting.Api.Services;
 
 public record YouTubeUploadMeta(

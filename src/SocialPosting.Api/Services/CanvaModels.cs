@@ -1,10 +1,3 @@
-using System.Net.Http.Headers;
-using System.Security.Cryptography;
-using System.Text.Json;
-using Microsoft.EntityFrameworkCore;
-using SocialPosting.Api.Data;
-using SocialPosting.Api.Models;
-
 namespace SocialPosting.Api.Services;
 
 public record CanvaExportResult(bool Ok, string? ImageUrl, string? Status, string? Error);

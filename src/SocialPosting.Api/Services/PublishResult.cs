@@ -1,5 +1,3 @@
-using SocialPosting.Api.Models;
-
 namespace SocialPosting.Api.Services;
 
 /// <summary>
