@@ -53,7 +53,7 @@ public class CanvaController : ControllerBase
             if (!string.IsNullOrWhiteSpace(req.PresetType))
                 result = await _api.CreateDesignByPresetAsync(req.PresetType, req.Title, ct);
             else if (req.Width is > 0 && req.Height is > 0)
-                result = await _api.CreateDesignByDimensionsAsync(req.Width!.Value, req.Height!.Value, req.Title, ct);
+                result = await _api.CreateDesignByDimensionsAsync(req.Width.Value, req.Height.Value, req.Title, ct);
             else
                 return BadRequest(new { error = "Provide either presetType OR width+height." });
             return Ok(result);

@@ -98,30 +98,30 @@ public class DraftsController : ControllerBase
 
     private static (string title, string type, string platforms, string json) ExtractMetadata(object payload)
     {
-        var jsonString = System.Text.Json.JsonSerializer.Serialize(payload);
+        var jsonString = JsonSerializer.Serialize(payload);
         string title = "";
         string type = "single";
         string platforms = "";
         try
         {
-            using var doc = System.Text.Json.JsonDocument.Parse(jsonString);
+            using var doc = JsonDocument.Parse(jsonString);
             var root = doc.RootElement;
-            if (root.TryGetProperty("caption", out var capEl) && capEl.ValueKind == System.Text.Json.JsonValueKind.String)
+            if (root.TryGetProperty("caption", out var capEl) && capEl.ValueKind == JsonValueKind.String)
             {
                 var caption = capEl.GetString() ?? "";
                 // First line, trimmed to 120.
                 var firstLine = caption.Split('\n', 2)[0].Trim();
                 title = firstLine.Length > 120 ? firstLine.Substring(0, 120) + "…" : firstLine;
             }
-            if (root.TryGetProperty("type", out var typeEl) && typeEl.ValueKind == System.Text.Json.JsonValueKind.String)
+            if (root.TryGetProperty("type", out var typeEl) && typeEl.ValueKind == JsonValueKind.String)
             {
                 type = typeEl.GetString() ?? "single";
             }
-            if (root.TryGetProperty("platforms", out var platsEl) && platsEl.ValueKind == System.Text.Json.JsonValueKind.Array)
+            if (root.TryGetProperty("platforms", out var platsEl) && platsEl.ValueKind == JsonValueKind.Array)
             {
                 var list = new List<string>();
                 foreach (var p in platsEl.EnumerateArray())
-                    if (p.ValueKind == System.Text.Json.JsonValueKind.String) list.Add(p.GetString() ?? "");
+                    if (p.ValueKind == JsonValueKind.String) list.Add(p.GetString() ?? "");
                 platforms = string.Join(',', list);
             }
         }
@@ -133,7 +133,7 @@ public class DraftsController : ControllerBase
     private static DraftDto ToDto(PostDraft d)
     {
         object payloadObj;
-        try { payloadObj = System.Text.Json.JsonSerializer.Deserialize<object>(d.PayloadJson) ?? new { }; }
+        try { payloadObj = JsonSerializer.Deserialize<object>(d.PayloadJson) ?? new { }; }
         catch { payloadObj = new { }; }
         return new DraftDto(
             d.Id, d.OwnerEmail, d.Title, d.Type,

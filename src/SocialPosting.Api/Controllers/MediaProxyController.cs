@@ -50,15 +50,14 @@ public class MediaProxyController : ControllerBase
             {
                 return BadRequest($"Refusing to proxy non-media content type '{contentType}'.");
             }
-            var buffer = await resp.Content.ReadAsByteArrayAsync(ct);
-            byte[] body = buffer;
+            var body = await resp.Content.ReadAsByteArrayAsync(ct);
 
             if (string.Equals(normalize, "jpeg", StringComparison.OrdinalIgnoreCase)
                 && contentType.StartsWith("image/", StringComparison.OrdinalIgnoreCase))
             {
                 try
                 {
-                    body = NormalizeToTikTokJpeg(buffer);
+                    body = NormalizeToTikTokJpeg(body);
                     contentType = "image/jpeg";
                     Response.Headers["Cache-Control"] = "public, max-age=3600";
                     return File(body, contentType);
@@ -87,7 +86,7 @@ public class MediaProxyController : ControllerBase
             image.Mutate(x => x.Resize(new ResizeOptions
             {
                 Mode = ResizeMode.Max,
-                Size = new SixLabors.ImageSharp.Size(1920, 1920),
+                Size = new Size(1920, 1920),
             }));
         }
         using var ms = new MemoryStream();

@@ -61,7 +61,7 @@ public class PublishController : ControllerBase
         YouTubeUploadMeta? ytMetaObj = null;
         if (acc.Platform == "youtube" && !string.IsNullOrWhiteSpace(ytMeta))
         {
-            try { ytMetaObj = ParseYtMeta(ytMeta!); }
+            try { ytMetaObj = ParseYtMeta(ytMeta); }
             catch (Exception ex) { _log.LogWarning(ex, "Failed to parse ytMeta JSON; using defaults."); }
         }
 

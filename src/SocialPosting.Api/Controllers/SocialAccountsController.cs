@@ -1,11 +1,13 @@
 using System.Net;
 using System.Net.Http.Headers;
+using System.Text;
 using System.Text.Json;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using SocialPosting.Api.Data;
 using SocialPosting.Api.Entities;
 using SocialPosting.Api.Models;
+using SocialPosting.Api.Services;
 
 namespace SocialPosting.Api.Controllers;
 
@@ -22,14 +24,14 @@ public class SocialAccountsController : ControllerBase
 
     private readonly AppDbContext _db;
     private readonly IHttpClientFactory _http;
-    private readonly Services.ITokenEncryption _enc;
+    private readonly ITokenEncryption _enc;
     private readonly ILogger<SocialAccountsController> _log;
     private readonly IConfiguration _cfg;
 
     public SocialAccountsController(
         AppDbContext db,
         IHttpClientFactory http,
-        Services.ITokenEncryption enc,
+        ITokenEncryption enc,
         ILogger<SocialAccountsController> log,
         IConfiguration cfg)
     {
@@ -234,7 +236,7 @@ public class SocialAccountsController : ControllerBase
 
         // Auto-refresh on 401 — YouTube access tokens are short-lived, so
         // renew with the saved refresh token and retry once.
-        if (resp.StatusCode == System.Net.HttpStatusCode.Unauthorized)
+        if (resp.StatusCode == HttpStatusCode.Unauthorized)
         {
             var refreshed = await TryRefreshYouTubeTokenAsync(acc, ct);
             if (refreshed is null)
@@ -304,7 +306,7 @@ public class SocialAccountsController : ControllerBase
     {
         // /v2/userinfo gives name + avatar. No editable-profile endpoint.
         var req = new HttpRequestMessage(HttpMethod.Get, "https://api.linkedin.com/v2/userinfo");
-        req.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
+        req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
         var resp = await client.SendAsync(req, ct);
         var body = await resp.Content.ReadAsStringAsync(ct);
 
@@ -372,7 +374,7 @@ public class SocialAccountsController : ControllerBase
         if (fields.Count > 1) // beyond access_token
         {
             using var content = new FormUrlEncodedContent(fields);
-            var resp = await client.PostAsync($"https://graph.facebook.com/v21.0/{pageId}", content, ct);
+            var resp = await client.PostAsync($"https://graph.facebook.com/{GraphVersion}/{pageId}", content, ct);
             var r = await resp.Content.ReadAsStringAsync(ct);
             if (!resp.IsSuccessStatusCode)
             {
@@ -471,7 +473,7 @@ public class SocialAccountsController : ControllerBase
                 ["access_token"] = token
             };
             using var coverSet = new FormUrlEncodedContent(coverVals);
-            var cResp = await client.PostAsync($"https://graph.facebook.com/v21.0/{pageId}", coverSet, ct);
+            var cResp = await client.PostAsync($"https://graph.facebook.com/{GraphVersion}/{pageId}", coverSet, ct);
             var cBody = await cResp.Content.ReadAsStringAsync(ct);
             if (!cResp.IsSuccessStatusCode)
             {
@@ -494,7 +496,7 @@ public class SocialAccountsController : ControllerBase
         string contentType;
         try
         {
-            if (!await Services.FacebookPublishService.IsPublicUrlAsync(imageUrl, ct))
+            if (!await FacebookPublishService.IsPublicUrlAsync(imageUrl, ct))
                 return (false, null, "Could not download source image: the URL must point to a public address.");
             using var srcResp = await client.GetAsync(imageUrl, ct);
             if (!srcResp.IsSuccessStatusCode)
@@ -513,7 +515,7 @@ public class SocialAccountsController : ControllerBase
         {
             using var form = new MultipartFormDataContent();
             using var fileContent = new ByteArrayContent(bytes);
-            fileContent.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue(contentType);
+            fileContent.Headers.ContentType = new MediaTypeHeaderValue(contentType);
             form.Add(fileContent, "source", "cover.jpg");
             form.Add(new StringContent("false"), "published");
             form.Add(new StringContent(token), "access_token");
@@ -549,7 +551,7 @@ public class SocialAccountsController : ControllerBase
         string contentType;
         try
         {
-            if (!await Services.FacebookPublishService.IsPublicUrlAsync(imageUrl, ct))
+            if (!await FacebookPublishService.IsPublicUrlAsync(imageUrl, ct))
                 return (false, "Could not download source image: the URL must point to a public address.");
             using var srcResp = await client.GetAsync(imageUrl, ct);
             if (!srcResp.IsSuccessStatusCode)
@@ -568,7 +570,7 @@ public class SocialAccountsController : ControllerBase
         {
             using var form = new MultipartFormDataContent();
             using var fileContent = new ByteArrayContent(bytes);
-            fileContent.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue(contentType);
+            fileContent.Headers.ContentType = new MediaTypeHeaderValue(contentType);
             form.Add(fileContent, "source", "profile.jpg");
             form.Add(new StringContent(token), "access_token");
 
@@ -592,7 +594,7 @@ public class SocialAccountsController : ControllerBase
         var (getResp, getBody) = await YouTubeChannelsGetAsync(client, token, ct);
 
         // Auto-refresh on 401 + retry once, same as the reader.
-        if (getResp.StatusCode == System.Net.HttpStatusCode.Unauthorized)
+        if (getResp.StatusCode == HttpStatusCode.Unauthorized)
         {
             var refreshed = await TryRefreshYouTubeTokenAsync(acc, ct);
             if (refreshed is null)
@@ -660,9 +662,9 @@ public class SocialAccountsController : ControllerBase
 
         using var reqPut = new HttpRequestMessage(HttpMethod.Put, "https://www.googleapis.com/youtube/v3/channels?part=snippet,brandingSettings")
         {
-            Content = new StringContent(JsonSerializer.Serialize(updateBody), System.Text.Encoding.UTF8, "application/json")
+            Content = new StringContent(JsonSerializer.Serialize(updateBody), Encoding.UTF8, "application/json")
         };
-        reqPut.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
+        reqPut.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
         var putResp = await client.SendAsync(reqPut, ct);
         var putBody = await putResp.Content.ReadAsStringAsync(ct);
 
@@ -692,7 +694,7 @@ public class SocialAccountsController : ControllerBase
         string contentType;
         try
         {
-            if (!await Services.FacebookPublishService.IsPublicUrlAsync(imageUrl, ct))
+            if (!await FacebookPublishService.IsPublicUrlAsync(imageUrl, ct))
                 return (false, null, "Could not download source image: the URL must point to a public address.");
             using var src = await client.GetAsync(imageUrl, HttpCompletionOption.ResponseHeadersRead, ct);
             if (!src.IsSuccessStatusCode)
@@ -710,9 +712,9 @@ public class SocialAccountsController : ControllerBase
         {
             // Raw-body media upload.
             using var req = new HttpRequestMessage(HttpMethod.Post, "https://www.googleapis.com/upload/youtube/v3/channelBanners/insert?uploadType=media");
-            req.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
+            req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
             req.Content = new ByteArrayContent(bytes);
-            req.Content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue(contentType);
+            req.Content.Headers.ContentType = new MediaTypeHeaderValue(contentType);
             var resp = await client.SendAsync(req, ct);
             var body = await resp.Content.ReadAsStringAsync(ct);
             if (!resp.IsSuccessStatusCode)
@@ -740,7 +742,7 @@ public class SocialAccountsController : ControllerBase
     {
         var url = "https://www.googleapis.com/youtube/v3/channels?part=snippet,brandingSettings&mine=true";
         var req = new HttpRequestMessage(HttpMethod.Get, url);
-        req.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
+        req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
         var resp = await client.SendAsync(req, ct);
         var body = await resp.Content.ReadAsStringAsync(ct);
         return (resp, body);
@@ -818,7 +820,7 @@ public class SocialAccountsController : ControllerBase
             }
         }
         catch { }
-        if (!string.IsNullOrWhiteSpace(body)) return body!;
+        if (!string.IsNullOrWhiteSpace(body)) return body;
         return "Google API rejected the request.";
     }
 
@@ -1133,7 +1135,7 @@ public class SocialAccountsController : ControllerBase
                 // ask us to change. PUT requires a full snippet payload.
                 var getUrl = $"https://www.googleapis.com/youtube/v3/videos?part=snippet,status&id={externalId}";
                 var getReq = new HttpRequestMessage(HttpMethod.Get, getUrl);
-                getReq.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
+                getReq.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
                 var getResp = await client.SendAsync(getReq, ct);
                 var getBody = await getResp.Content.ReadAsStringAsync(ct);
                 if (!getResp.IsSuccessStatusCode)
@@ -1192,9 +1194,9 @@ public class SocialAccountsController : ControllerBase
                 var putUrl  = "https://www.googleapis.com/youtube/v3/videos?part=snippet,status";
                 var putReq  = new HttpRequestMessage(HttpMethod.Put, putUrl)
                 {
-                    Content = new StringContent(JsonSerializer.Serialize(updateBody), System.Text.Encoding.UTF8, "application/json")
+                    Content = new StringContent(JsonSerializer.Serialize(updateBody), Encoding.UTF8, "application/json")
                 };
-                putReq.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
+                putReq.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
                 var putResp = await client.SendAsync(putReq, ct);
                 var putBody = await putResp.Content.ReadAsStringAsync(ct);
                 if (!putResp.IsSuccessStatusCode)
@@ -1434,7 +1436,7 @@ public class SocialAccountsController : ControllerBase
     {
         // Uploads playlist → video ids → videos.list for snippet + stats.
         var chReq = new HttpRequestMessage(HttpMethod.Get, "https://www.googleapis.com/youtube/v3/channels?part=contentDetails&mine=true");
-        chReq.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
+        chReq.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
         var chResp = await client.SendAsync(chReq, ct);
         var chBody = await chResp.Content.ReadAsStringAsync(ct);
         if (!chResp.IsSuccessStatusCode)
@@ -1454,7 +1456,7 @@ public class SocialAccountsController : ControllerBase
         }
 
         var plReq = new HttpRequestMessage(HttpMethod.Get, "https://www.googleapis.com/youtube/v3/playlistItems?part=contentDetails&playlistId=" + uploads + "&maxResults=50");
-        plReq.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
+        plReq.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
         var plResp = await client.SendAsync(plReq, ct);
         var plBody = await plResp.Content.ReadAsStringAsync(ct);
         if (!plResp.IsSuccessStatusCode)
@@ -1483,7 +1485,7 @@ public class SocialAccountsController : ControllerBase
         async Task<(HttpResponseMessage resp, string body)> FetchVideosAsync(string parts)
         {
             var req = new HttpRequestMessage(HttpMethod.Get, "https://www.googleapis.com/youtube/v3/videos?part=" + parts + "&id=" + string.Join(",", ids));
-            req.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
+            req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
             var r = await client.SendAsync(req, ct);
             var b = await r.Content.ReadAsStringAsync(ct);
             return (r, b);
@@ -1563,9 +1565,9 @@ public class SocialAccountsController : ControllerBase
     {
         var req = new HttpRequestMessage(HttpMethod.Post, "https://open.tiktokapis.com/v2/video/list/?fields=id,title,video_description,create_time,cover_image_url,share_url,like_count,comment_count,view_count")
         {
-            Content = new StringContent("{\"max_count\":20}", System.Text.Encoding.UTF8, "application/json")
+            Content = new StringContent("{\"max_count\":20}", Encoding.UTF8, "application/json")
         };
-        req.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
+        req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
         var resp = await client.SendAsync(req, ct);
         var body = await resp.Content.ReadAsStringAsync(ct);
         if (!resp.IsSuccessStatusCode)
@@ -1664,7 +1666,7 @@ public class SocialAccountsController : ControllerBase
     {
         var url = "https://www.googleapis.com/youtube/v3/videos?id=" + externalId;
         var req = new HttpRequestMessage(HttpMethod.Delete, url);
-        req.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
+        req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
         var resp = await client.SendAsync(req, ct);
         var body = await resp.Content.ReadAsStringAsync(ct);
         return resp.IsSuccessStatusCode
@@ -1678,9 +1680,9 @@ public class SocialAccountsController : ControllerBase
         var url = "https://open.tiktokapis.com/v2/video/delete/";
         var req = new HttpRequestMessage(HttpMethod.Post, url)
         {
-            Content = new StringContent("{\"video_id\":\"" + externalId + "\"}", System.Text.Encoding.UTF8, "application/json")
+            Content = new StringContent("{\"video_id\":\"" + externalId + "\"}", Encoding.UTF8, "application/json")
         };
-        req.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
+        req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
         var resp = await client.SendAsync(req, ct);
         var body = await resp.Content.ReadAsStringAsync(ct);
         if (!resp.IsSuccessStatusCode) return (false, StatusCodes.Status400BadRequest, body);
@@ -2027,7 +2029,7 @@ public class SocialAccountsController : ControllerBase
     {
         var url = "https://www.googleapis.com/youtube/v3/channels?part=snippet,statistics&mine=true";
         var req = new HttpRequestMessage(HttpMethod.Get, url);
-        req.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
+        req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
         var resp = await client.SendAsync(req, ct);
         var body = await resp.Content.ReadAsStringAsync(ct);
         if (!resp.IsSuccessStatusCode)
@@ -2041,7 +2043,7 @@ public class SocialAccountsController : ControllerBase
     {
         var url = "https://open.tiktokapis.com/v2/user/info/?fields=open_id,union_id,avatar_url,display_name";
         var req = new HttpRequestMessage(HttpMethod.Get, url);
-        req.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
+        req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
         var resp = await client.SendAsync(req, ct);
         var body = await resp.Content.ReadAsStringAsync(ct);
         if (!resp.IsSuccessStatusCode)
@@ -2055,7 +2057,7 @@ public class SocialAccountsController : ControllerBase
     {
         var url = "https://api.linkedin.com/v2/userinfo";
         var req = new HttpRequestMessage(HttpMethod.Get, url);
-        req.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
+        req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
         var resp = await client.SendAsync(req, ct);
         var body = await resp.Content.ReadAsStringAsync(ct);
         if (!resp.IsSuccessStatusCode)

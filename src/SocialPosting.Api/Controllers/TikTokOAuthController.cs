@@ -40,7 +40,7 @@ public class TikTokOAuthController : ControllerBase
     {
         if (!string.IsNullOrEmpty(error))
         {
-            return Content(RenderCallbackHtml(false, errorDescription ?? error!), "text/html");
+            return Content(RenderCallbackHtml(false, errorDescription ?? error), "text/html");
         }
         if (string.IsNullOrWhiteSpace(code) || string.IsNullOrWhiteSpace(state))
         {
@@ -48,7 +48,7 @@ public class TikTokOAuthController : ControllerBase
         }
         try
         {
-            var account = await _svc.HandleCallbackAsync(code!, state!, ct);
+            var account = await _svc.HandleCallbackAsync(code, state, ct);
             var dto = SocialAccountsController.ToDto(account);
             return Content(RenderCallbackHtml(true, null, dto), "text/html");
         }

@@ -19,7 +19,7 @@ public record CanvaDeleteResult(bool Ok, int Status, string? Error);
 public class CanvaApiService : ICanvaApiService
 {
     private const string Base = "https://api.canva.com/rest/v1";
-    private const string PollMaxSeconds = "30";
+    private const int PollMaxSeconds = 30;
 
     private readonly ICanvaOAuthService _oauth;
     private readonly IHttpClientFactory _http;
@@ -118,7 +118,7 @@ public class CanvaApiService : ICanvaApiService
         var client = _http.CreateClient();
         client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
 
-        var q = string.IsNullOrWhiteSpace(quality) ? "horizontal_1080p" : quality!;
+        var q = string.IsNullOrWhiteSpace(quality) ? "horizontal_1080p" : quality;
         object body = formatType.ToLowerInvariant() switch
         {
             "mp4" => new { design_id = designId, format = new { type = "mp4", quality = q } },
@@ -136,7 +136,7 @@ public class CanvaApiService : ICanvaApiService
         var jobId = root.GetProperty("job").GetProperty("id").GetString()!;
 
         var isLong = formatType.Equals("mp4", StringComparison.OrdinalIgnoreCase) || formatType.Equals("gif", StringComparison.OrdinalIgnoreCase);
-        var maxSeconds = isLong ? 240 : int.Parse(PollMaxSeconds);
+        var maxSeconds = isLong ? 240 : PollMaxSeconds;
         var deadline = DateTime.UtcNow.AddSeconds(maxSeconds);
         while (DateTime.UtcNow < deadline)
         {

@@ -575,7 +575,7 @@ public class FacebookPublishService : IFacebookPublishService
         return pairs;
     }
 
-    private static bool IsTransientGraphError(System.Net.HttpStatusCode status, string body)
+    private static bool IsTransientGraphError(HttpStatusCode status, string body)
     {
         var code = (int)status;
         if (code >= 500 && code <= 599) return true;
