@@ -270,7 +270,7 @@ public class SocialAccountsController : ControllerBase
             Platform: "youtube",
             ProviderUserId: ch.GetProperty("id").GetString() ?? acc.ProviderUserId,
             Name: snippet.TryGetProperty("title", out var t) ? t.GetString() : acc.DisplayName,
-            About: channelBranding.ValueKind == JsonValueKind.Object && channelBranding.TryGetProperty("country", out var ct2) ? ct2.GetString() : null,
+            About: channelBranding.ValueKind == JsonValueKind.Object && channelBranding.TryGetProperty("country", out var country) ? country.GetString() : null,
             Description: snippet.TryGetProperty("description", out var d) ? d.GetString() : null,
             Website: null,
             Phone: null,
@@ -624,8 +624,8 @@ public class SocialAccountsController : ControllerBase
 
         var existingTitle       = snippet.TryGetProperty("title", out var et)       ? et.GetString()       ?? "" : "";
         var existingDescription = snippet.TryGetProperty("description", out var ed) ? ed.GetString()       ?? "" : "";
-        var existingCountry     = channelBranding.ValueKind == JsonValueKind.Object && channelBranding.TryGetProperty("country", out var ec2)
-                                  ? ec2.GetString() ?? "" : "";
+        var existingCountry     = channelBranding.ValueKind == JsonValueKind.Object && channelBranding.TryGetProperty("country", out var country)
+                                  ? country.GetString() ?? "" : "";
 
         // Banner image first — YouTube returns a URL we then embed in the
         // channel-update payload below.
@@ -934,8 +934,8 @@ public class SocialAccountsController : ControllerBase
                     "tiktok"    => await GetTikTokLivePosts(client, acc, tok, ourSet, ct),
                     _ => new LivePostListDto(false, acc.Platform, false, null, Array.Empty<LivePostDto>())
                 };
-                var ordered = dto.Posts.ToList();
-                var all = ordered
+                var livePosts = dto.Posts.ToList();
+                var items = livePosts
                     .OrderByDescending(p => p.CreatedTime ?? "")
                     .Skip(skip)
                     .Take(take)
@@ -955,7 +955,7 @@ public class SocialAccountsController : ControllerBase
                             ThumbnailUrl: p.MediaUrl ?? p.FullPicture);
                     })
                     .ToList();
-                return Ok(new AccountPostListDto(all, ordered.Count));
+                return Ok(new AccountPostListDto(items, livePosts.Count));
             }
             catch (Exception ex)
             {
@@ -1730,9 +1730,9 @@ public class SocialAccountsController : ControllerBase
             var debugUrl = $"https://graph.facebook.com/debug_token" +
                            $"?input_token={Uri.EscapeDataString(token)}" +
                            $"&access_token={Uri.EscapeDataString(appToken)}";
-            var dresp = await client.GetAsync(debugUrl, ct);
-            var dbody = await dresp.Content.ReadAsStringAsync(ct);
-            trace.Add(new { step = "debug_token", url = debugUrl.Replace(token, "***").Replace(Uri.EscapeDataString(appToken), "***"), status = (int)dresp.StatusCode, body = dbody });
+            var debugResp = await client.GetAsync(debugUrl, ct);
+            var debugBody = await debugResp.Content.ReadAsStringAsync(ct);
+            trace.Add(new { step = "debug_token", url = debugUrl.Replace(token, "***").Replace(Uri.EscapeDataString(appToken), "***"), status = (int)debugResp.StatusCode, body = debugBody });
         }
 
         var igInfoUrl = $"https://graph.facebook.com/{GraphVersion}/{acc.ProviderUserId}" +
@@ -1776,11 +1776,11 @@ public class SocialAccountsController : ControllerBase
         foreach (var delaySec in intervals)
         {
             if (delaySec > 0) await Task.Delay(TimeSpan.FromSeconds(delaySec), ct);
-            var u   = pollUrlTemplate + "&access_token=" + Uri.EscapeDataString(token);
-            var dr  = await client.GetAsync(u, ct);
-            var dtx = await dr.Content.ReadAsStringAsync(ct);
-            trace.Add(new { step = $"poll_status_after_{delaySec}s", url = u.Replace(token, "***"), status = (int)dr.StatusCode, body = dtx });
-            if (dr.IsSuccessStatusCode) { sawSuccess = true; break; }
+            var url = pollUrlTemplate + "&access_token=" + Uri.EscapeDataString(token);
+            var pollResp = await client.GetAsync(url, ct);
+            var pollBody = await pollResp.Content.ReadAsStringAsync(ct);
+            trace.Add(new { step = $"poll_status_after_{delaySec}s", url = url.Replace(token, "***"), status = (int)pollResp.StatusCode, body = pollBody });
+            if (pollResp.IsSuccessStatusCode) { sawSuccess = true; break; }
         }
 
         var conclusion = sawSuccess

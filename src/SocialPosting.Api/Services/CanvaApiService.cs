@@ -40,7 +40,7 @@ public class CanvaApiService : ICanvaApiService
 
     public async Task<CanvaCreateDesignResult> CreateDesignByDimensionsAsync(int width, int height, string? title, CancellationToken ct)
     {
-        // Workaround #2: custom dimensions.
+        // Custom dimensions.
         object payload = !string.IsNullOrWhiteSpace(title)
             ? new { design_type = new { name = "custom", width, height }, title }
             : new { design_type = new { name = "custom", width, height } };
@@ -129,10 +129,10 @@ public class CanvaApiService : ICanvaApiService
         };
 
         var resp = await client.PostAsJsonAsync($"{Base}/exports", body, JsonOpts, ct);
-        var b0 = await resp.Content.ReadAsStringAsync(ct);
+        var startBody = await resp.Content.ReadAsStringAsync(ct);
         if (!resp.IsSuccessStatusCode)
-            return new CanvaExportResult(false, null, null, $"Export start failed ({(int)resp.StatusCode}). {b0}");
-        var root = JsonDocument.Parse(b0).RootElement;
+            return new CanvaExportResult(false, null, null, $"Export start failed ({(int)resp.StatusCode}). {startBody}");
+        var root = JsonDocument.Parse(startBody).RootElement;
         var jobId = root.GetProperty("job").GetProperty("id").GetString()!;
 
         var isLong = formatType.Equals("mp4", StringComparison.OrdinalIgnoreCase) || formatType.Equals("gif", StringComparison.OrdinalIgnoreCase);
@@ -156,8 +156,8 @@ public class CanvaApiService : ICanvaApiService
             }
             if (status == "failed")
             {
-                var api = job.TryGetProperty("error", out var err) ? err.GetRawText() : "unknown";
-                return new CanvaExportResult(false, null, status, api);
+                var error = job.TryGetProperty("error", out var err) ? err.GetRawText() : "unknown";
+                return new CanvaExportResult(false, null, status, error);
             }
         }
         return new CanvaExportResult(false, null, "in_progress", $"Export polling timed out after {maxSeconds}s.");

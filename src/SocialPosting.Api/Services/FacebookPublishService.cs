@@ -117,9 +117,9 @@ public class FacebookPublishService : IFacebookPublishService
             {
                 return new PublishResult(false, null, null, $"Combined feed post failed: {ExplainFbError(responseBody) ?? responseBody}");
             }
-            using var doc2 = JsonDocument.Parse(responseBody);
-            var postId2 = doc2.RootElement.TryGetProperty("id", out var idEl2) ? idEl2.GetString() : null;
-            return new PublishResult(true, postId2, BuildPostUrl(pageId, postId2));
+            using var feedDoc = JsonDocument.Parse(responseBody);
+            var feedPostId = feedDoc.RootElement.TryGetProperty("id", out var feedIdEl) ? feedIdEl.GetString() : null;
+            return new PublishResult(true, feedPostId, BuildPostUrl(pageId, feedPostId));
         }
         catch (Exception ex)
         {
@@ -171,8 +171,8 @@ public class FacebookPublishService : IFacebookPublishService
         {
             return new PublishResult(false, null, null, $"Combined feed post failed: {ExplainFbError(body) ?? body}");
         }
-        using var doc2 = JsonDocument.Parse(body);
-        var postId = doc2.RootElement.TryGetProperty("id", out var idEl2) ? idEl2.GetString() : null;
+        using var feedDoc = JsonDocument.Parse(body);
+        var postId = feedDoc.RootElement.TryGetProperty("id", out var feedIdEl) ? feedIdEl.GetString() : null;
         return new PublishResult(true, postId, BuildPostUrl(pageId, postId));
     }
 

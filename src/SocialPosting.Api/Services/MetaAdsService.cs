@@ -191,24 +191,24 @@ public class MetaAdsService : IMetaAdsService
         var http  = Http();
 
         // Step 1: get the first ad's creative ID
-        var r1  = await http.GetAsync($"{Graph}/{Seg(campaignId)}/ads?fields=creative{{id}}&limit=1&access_token={token}");
-        var b1  = await r1.Content.ReadAsStringAsync();
-        _log.LogInformation("[GetCampaignPageId] ads response: {J}", b1);
-        if (!r1.IsSuccessStatusCode) return null;
+        var adsResp = await http.GetAsync($"{Graph}/{Seg(campaignId)}/ads?fields=creative{{id}}&limit=1&access_token={token}");
+        var adsBody = await adsResp.Content.ReadAsStringAsync();
+        _log.LogInformation("[GetCampaignPageId] ads response: {J}", adsBody);
+        if (!adsResp.IsSuccessStatusCode) return null;
 
-        var ads = JsonDocument.Parse(b1).RootElement.GetProperty("data");
+        var ads = JsonDocument.Parse(adsBody).RootElement.GetProperty("data");
         if (ads.GetArrayLength() == 0) return null;
         if (!ads[0].TryGetProperty("creative", out var creative)) return null;
         var creativeId = creative.GetProperty("id").GetString();
         if (string.IsNullOrEmpty(creativeId)) return null;
 
         // Step 2: fetch the creative directly — page_id is a top-level field (or inside object_story_spec)
-        var r2 = await http.GetAsync($"{Graph}/{Seg(creativeId)}?fields=page_id,object_story_spec&access_token={token}");
-        var b2 = await r2.Content.ReadAsStringAsync();
-        _log.LogInformation("[GetCampaignPageId] creative response: {J}", b2);
-        if (!r2.IsSuccessStatusCode) return null;
+        var creativeResp = await http.GetAsync($"{Graph}/{Seg(creativeId)}?fields=page_id,object_story_spec&access_token={token}");
+        var creativeBody = await creativeResp.Content.ReadAsStringAsync();
+        _log.LogInformation("[GetCampaignPageId] creative response: {J}", creativeBody);
+        if (!creativeResp.IsSuccessStatusCode) return null;
 
-        var root = JsonDocument.Parse(b2).RootElement;
+        var root = JsonDocument.Parse(creativeBody).RootElement;
         if (root.TryGetProperty("page_id", out var pid))
         {
             var v = pid.GetString();

@@ -148,12 +148,12 @@ public class TikTokOAuthService : ITikTokOAuthService
     private (string key, string secret, string redirect) ReadConfig()
     {
         var key = _cfg["TikTok:ClientKey"];
-        var sec = _cfg["TikTok:ClientSecret"];
-        var rdr = _cfg["TikTok:RedirectUri"];
-        if (string.IsNullOrWhiteSpace(key) || string.IsNullOrWhiteSpace(sec) || string.IsNullOrWhiteSpace(rdr))
+        var secret = _cfg["TikTok:ClientSecret"];
+        var redirect = _cfg["TikTok:RedirectUri"];
+        if (string.IsNullOrWhiteSpace(key) || string.IsNullOrWhiteSpace(secret) || string.IsNullOrWhiteSpace(redirect))
             throw new InvalidOperationException(
                 "TikTok OAuth not configured. Set TikTok:ClientKey, TikTok:ClientSecret, TikTok:RedirectUri in appsettings.");
-        return (key, sec, rdr);
+        return (key, secret, redirect);
     }
 
     private static string ToUrlSafe(byte[] bytes)

@@ -156,9 +156,9 @@ public class YouTubePublishService(
                 }
             }
 
-            var url2 = isShort ? $"https://www.youtube.com/shorts/{videoId}"
-                               : $"https://www.youtube.com/watch?v={videoId}";
-            return new PublishResult(true, videoId, url2, null, thumbnailWarning);
+            var permalink = isShort ? $"https://www.youtube.com/shorts/{videoId}"
+                                    : $"https://www.youtube.com/watch?v={videoId}";
+            return new PublishResult(true, videoId, permalink, null, thumbnailWarning);
         }
         catch (Exception ex)
         { log.LogError(ex, "YouTube publish crashed"); return new PublishResult(false, null, null, $"YouTube publish crashed: {ex.Message}"); }
