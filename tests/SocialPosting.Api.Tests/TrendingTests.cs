@@ -26,6 +26,8 @@ public class TrendingTests(StubbedApp app) : IClassFixture<StubbedApp>
              trends[0].GetProperty("url").GetString(), trends[0].GetProperty("sourceName").GetString(), trends[0].GetProperty("thumbnail").GetString()));
         Assert.Equal((200_000, "Clear skies are expected across the Midwest."),
             (trends[1].GetProperty("stats").GetProperty("views").GetInt32(), trends[1].GetProperty("description").GetString()));
+        var gbTrend = (await GetAsync("/api/trending/google-trends?region=GB")).Single();
+        Assert.Equal("https://trends.google.com/trends/explore?q=wimbledon%20tickets&geo=GB", gbTrend.GetProperty("url").GetString());
     }
 
     [Theory]

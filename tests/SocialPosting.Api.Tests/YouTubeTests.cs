@@ -35,6 +35,7 @@ public class YouTubeTests(StubbedApp app) : IClassFixture<StubbedApp>
         var result = await app.ConnectAsync("youtube", "noah@example.com");
         Assert.False(result.GetProperty("ok").GetBoolean());
         Assert.StartsWith("The Google account you authorized does not have a YouTube channel.", result.GetProperty("error").GetString());
+        Assert.False(app.Db(db => db.OAuthStates.Any(s => s.Platform == "youtube")), "the failed callback's state is used up");
     }
 
     [Fact]

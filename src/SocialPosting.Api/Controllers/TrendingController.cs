@@ -87,7 +87,7 @@ public class TrendingController : ControllerBase
             client.Timeout = TimeSpan.FromSeconds(15);
             client.DefaultRequestHeaders.UserAgent.ParseAdd("Mozilla/5.0 (compatible; ZennovikTrendBot/1.0)");
             var raw = await client.GetStringAsync(url, ct);
-            var items = ParseTrendsRss(raw, limit);
+            var items = ParseTrendsRss(raw, limit, region);
             return Ok(items);
         }
         catch (Exception ex)
@@ -133,7 +133,7 @@ public class TrendingController : ControllerBase
         return results;
     }
 
-    private static List<TrendingItemDto> ParseTrendsRss(string xml, int limit)
+    private static List<TrendingItemDto> ParseTrendsRss(string xml, int limit, string region)
     {
         var ns = (XNamespace)"https://trends.google.com/trending/rss";
         var doc = XDocument.Parse(xml);
@@ -167,7 +167,7 @@ public class TrendingController : ControllerBase
                     : string.IsNullOrEmpty(traffic) ? null : $"{traffic} searches today",
                 Url = !string.IsNullOrWhiteSpace(newsUrl)
                     ? newsUrl
-                    : $"https://trends.google.com/trends/explore?q={Uri.EscapeDataString(title)}&geo=US",
+                    : $"https://trends.google.com/trends/explore?q={Uri.EscapeDataString(title)}&geo={Uri.EscapeDataString(region)}",
                 Thumbnail = pic,
                 TrendScore = Math.Min(100, Math.Max(30, 100 - i * 2)),
                 Stats = new TrendingStatsDto { Views = ParseTrafficToInt(traffic) },

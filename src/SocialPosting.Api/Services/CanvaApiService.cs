@@ -132,7 +132,8 @@ public class CanvaApiService : ICanvaApiService
         var startBody = await resp.Content.ReadAsStringAsync(ct);
         if (!resp.IsSuccessStatusCode)
             return new CanvaExportResult(false, null, null, $"Export start failed ({(int)resp.StatusCode}). {startBody}");
-        var root = JsonDocument.Parse(startBody).RootElement;
+        using var startDoc = JsonDocument.Parse(startBody);
+        var root = startDoc.RootElement;
         var jobId = root.GetProperty("job").GetProperty("id").GetString()!;
 
         var isLong = formatType.Equals("mp4", StringComparison.OrdinalIgnoreCase) || formatType.Equals("gif", StringComparison.OrdinalIgnoreCase);
@@ -144,7 +145,8 @@ public class CanvaApiService : ICanvaApiService
             var pollResp = await client.GetAsync($"{Base}/exports/{jobId}", ct);
             var b = await pollResp.Content.ReadAsStringAsync(ct);
             if (!pollResp.IsSuccessStatusCode) continue;
-            var pr = JsonDocument.Parse(b).RootElement;
+            using var pollDoc = JsonDocument.Parse(b);
+            var pr = pollDoc.RootElement;
             var job = pr.GetProperty("job");
             var status = job.GetProperty("status").GetString();
             if (status == "success")

@@ -65,6 +65,7 @@ public class CanvaOAuthService : ICanvaOAuthService
         }
         var verifier = rec.CodeVerifier.Split('\n', 2)[0];
         _db.OAuthStates.Remove(rec);
+        await _db.SaveChangesAsync(ct);
 
         var (clientId, clientSecret, redirect) = ReadConfig();
         var http = _http.CreateClient();
@@ -93,7 +94,7 @@ public class CanvaOAuthService : ICanvaOAuthService
         var displayName = await FetchDisplayNameAsync(http, token.access_token, ct);
         if (string.IsNullOrWhiteSpace(canvaUserId))
         {
-            canvaUserId = "canva_" + Guid.NewGuid().ToString("N").Substring(0, 12);
+            canvaUserId = (await GetConnectionAsync(ct))?.CanvaUserId ?? "canva_" + Guid.NewGuid().ToString("N").Substring(0, 12);
         }
         if (string.IsNullOrWhiteSpace(displayName))
         {
@@ -197,7 +198,7 @@ public class CanvaOAuthService : ICanvaOAuthService
         }
         catch (Exception ex)
         {
-            _log.LogWarning(ex, "Canva /users/me fetch failed (continuing with synthetic id)");
+            _log.LogWarning(ex, "Canva /users/me fetch failed (continuing with the stored or a synthetic id)");
             return "";
         }
     }

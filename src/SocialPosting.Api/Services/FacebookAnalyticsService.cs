@@ -22,7 +22,7 @@ public class FacebookAnalyticsService : IPlatformAnalyticsService
         if (string.IsNullOrEmpty(post.ExternalId)) return null;
         string access;
         try { access = _enc.Decrypt(account.AccessTokenCipher); }
-        catch { return null; }
+        catch (Exception ex) { _log.LogWarning(ex, "FB token decrypt failed for account {AccountId}", account.Id); return null; }
 
         var http = _http.CreateClient();
 
@@ -106,7 +106,7 @@ public class FacebookAnalyticsService : IPlatformAnalyticsService
     {
         string access;
         try { access = _enc.Decrypt(account.AccessTokenCipher); }
-        catch { return Array.Empty<HistoricalPost>(); }
+        catch (Exception ex) { _log.LogWarning(ex, "FB token decrypt failed for account {AccountId}", account.Id); return Array.Empty<HistoricalPost>(); }
 
         var fields = "id,message,created_time,permalink_url,attachments{media_type,subattachments}";
         var url = $"https://graph.facebook.com/{GraphVersion}/{account.ProviderUserId}/published_posts" +
@@ -175,7 +175,7 @@ public class FacebookAnalyticsService : IPlatformAnalyticsService
     {
         string access;
         try { access = _enc.Decrypt(account.AccessTokenCipher); }
-        catch { return null; }
+        catch (Exception ex) { _log.LogWarning(ex, "FB token decrypt failed for account {AccountId}", account.Id); return null; }
 
         var url = $"https://graph.facebook.com/{GraphVersion}/{account.ProviderUserId}?fields=followers_count,fan_count" +
                   $"&access_token={Uri.EscapeDataString(access)}";

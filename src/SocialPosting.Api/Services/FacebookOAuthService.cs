@@ -67,6 +67,7 @@ public class FacebookOAuthService : IFacebookOAuthService
             throw new InvalidOperationException("OAuth state expired.");
         }
         _db.OAuthStates.Remove(st);
+        await _db.SaveChangesAsync(ct);
 
         var (clientId, clientSecret, redirect) = ReadConfig();
         var client = _http.CreateClient();

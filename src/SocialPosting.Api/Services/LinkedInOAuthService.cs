@@ -59,6 +59,7 @@ public class LinkedInOAuthService : ILinkedInOAuthService
             throw new InvalidOperationException("OAuth state expired.");
         }
         _db.OAuthStates.Remove(st);
+        await _db.SaveChangesAsync(ct);
 
         var (clientId, clientSecret, redirect) = ReadConfig();
         var client = _http.CreateClient();

@@ -65,6 +65,7 @@ public class TikTokOAuthService : ITikTokOAuthService
             throw new InvalidOperationException("OAuth state expired.");
         }
         _db.OAuthStates.Remove(st);
+        await _db.SaveChangesAsync(ct);
 
         // CodeVerifier stored as "<returnUrl>|<verifier>" — split here.
         var packed = st.CodeVerifier;

@@ -61,6 +61,7 @@ public class YouTubeOAuthService : IYouTubeOAuthService
             throw new InvalidOperationException("OAuth state expired.");
         }
         _db.OAuthStates.Remove(row);
+        await _db.SaveChangesAsync(ct);
 
         var (clientId, clientSecret, redirect) = ReadConfig();
 
